@@ -1,0 +1,158 @@
+using System.Windows;
+using System.Windows.Media.Media3D;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using JalneLor.App.Messaging;
+using JalneLor.App.Snippets;
+using JalneLor.App.Rendering;
+using JalneLor.Core.Contributions;
+using JalneLor.Core.Geometry;
+using JalneLor.Core.Persistence;
+using JalneLor.Core.Export;
+using JalneLor.Core.Knowledge;
+using JalneLor.Core.Licensing;
+using JalneLor.Core.Metal;
+using JalneLor.Core.Mold;
+using JalneLor.Core.Safety;
+using JalneLor.Core.Stl;
+using JalneLor.Core.Supports;
+using JalneLor.Core.Casting;
+
+namespace JalneLor.App.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// The initializer runs once per instance, so this text stays in the language active at
+    /// construction unless it is reassigned.
+    /// </summary>
+    [ObservableProperty]
+    public partial string GoldDetail { get; set; } = Loc.T("modal.gold.detail");
+
+    /// <summary>
+    /// Same one-time lookup as GoldDetail.
+    /// </summary>
+    [ObservableProperty]
+    public partial string GoldInjected { get; set; } = Loc.T("modal.gold.injected");
+
+    // Aviso do card de props conforme o metal.
+    [ObservableProperty]
+    public partial string MetalVerdict { get; set; }
+
+    // Avisos do metal (ml 2A): última metalurgia + conclusão do gate.
+    [ObservableProperty]
+    public partial string MetalLast { get; set; }
+
+    // true = parede segura → card ciano (`ok`); false = crítico → vermelho (`warn`)
+    [ObservableProperty]
+    public partial bool MetalOk { get; set; } = true;
+
+    // "Nunca chegue ao crítico" (ml 3B): titulo do card de conselho ("" = sem conselho; +N = mais).
+    [ObservableProperty]
+    public partial string MetalAdviceTitle { get; set; }
+
+    // ---- estado mutável (ex-campos) ----
+    [ObservableProperty]
+    public partial Step CurrentStep { get; set; } = Step.Welcome;
+
+    [ObservableProperty]
+    public partial bool IsBusy { get; set; }
+
+    [ObservableProperty]
+    public partial string BusyText { get; set; } = "";
+
+    // pct real 0..1 pra barra dos processos longos (step 3); -1 = indeterminado.
+    [ObservableProperty]
+    public partial double BusyProgress { get; set; } = -1;
+
+    // Estados do picking de stones no viewport (geometria/WPF fica no code-behind).
+    [ObservableProperty]
+    public partial bool IsPlacing { get; set; }
+
+    // X-ray: arestas escuras por cima na tela de stones/sprues (geometria - code-behind).
+    [ObservableProperty]
+    public partial bool XRay { get; set; }
+
+    [ObservableProperty]
+    public partial bool ShowFeatures { get; set; }
+    [ObservableProperty]
+    public partial string Toast { get; set; } = "";
+    // Toast do export: esmeralda + feedback tátil quando conclui.
+    [ObservableProperty]
+    public partial bool ToastDone { get; set; }
+
+    // Metadados do modelo aberto (QW-3): nome/dims/tris/peso e aviso de sanitize.
+    [ObservableProperty]
+    public partial string ModelName { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string Dimensions { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string TriangleInfo { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string VolumeInfo { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string WeightInfo { get; set; } = "";
+
+    [ObservableProperty]
+    public partial string ModelWarning { get; set; } = "";
+    /// <summary>
+    /// Starts false while the model metadata strings start as "", so views bound to them show
+    /// blanks until these are assigned.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool HasModel { get; set; }
+
+    [ObservableProperty]
+    public partial Alloy SelectedAlloy { get; set; }
+
+    // ---- tabs (step 3 = Vazamento & Vácuo; step 4 = Caixa; step 5 = Embutir) ----
+    [ObservableProperty]
+    public partial bool IsActiveTab { get; set; }
+
+    // Undo (cut/feature) exibido na área do viewport do step ativo.
+    [ObservableProperty]
+    public partial string ToastActionLabel { get; set; } = "";
+
+    // Texto robusto do undo no viewport: "Desfazer: Corte +Z" com destaque no eixo.
+    [ObservableProperty]
+    public partial string UndoPartText { get; set; } = "";
+
+    [ObservableProperty]
+    public partial CutPlane SelectedCut { get; set; }
+
+    // Pré-visualização do plano de corte (qual eixo/posição/orientação) em 3D.
+    [ObservableProperty]
+    public partial string NewCutAxis { get; set; } = "";
+
+    /// <summary>
+    /// Replacing the list raises change notification, but editing the inner lists in place does
+    /// not. Assigning the same list again also stays silent, because the generated setter skips
+    /// values equal to the current one, which for a list means the same reference. Readers must
+    /// handle null.
+    /// </summary>
+    [ObservableProperty]
+    public partial System.Collections.Generic.List<System.Collections.Generic.List<Mesh>>? CutPreview { get; set; }
+
+    // Resumo das peças do corte que será desfeito.
+    [ObservableProperty]
+    public partial string CutSummary { get; set; } = "";
+
+    [ObservableProperty]
+    public partial BuildResult Result { get; set; }
+    [ObservableProperty]
+    public partial bool ShowResult { get; set; }
+    /// <summary>
+    /// Starts as null, like MetalVerdict and MetalLast, while most other text properties start as
+    /// "". Bindings see null until the first assignment.
+    /// </summary>
+    [ObservableProperty]
+    public partial string ResultSummary { get; set; }
+    [ObservableProperty]
+    public partial string ResultNotes { get; set; }
+    [ObservableProperty]
+    public partial bool SimulateStones { get; set; }
+}

@@ -1,0 +1,134 @@
+using JalneLor.Licensing.Client;
+using JalneLor.Licensing.Core;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace JalneLor.App.ViewModels
+{
+    public partial class ShellViewModel : ObservableObject
+    {
+        /// <summary>
+        /// PidStore.Absent is read once, when the view model is built: with no stored identifier
+        /// this notice is the initial account message, otherwise it starts empty.
+        /// </summary>
+        [ObservableProperty]
+        private string accountMessage = PidStore.Absent ? "Aucun identifiant JalneLor." : "";
+
+        [ObservableProperty]
+        private bool accountMessageIsError;
+
+        [ObservableProperty]
+        private string? accountExtrasNote;
+
+        [ObservableProperty]
+        private string? billingText;
+
+        [ObservableProperty]
+        private bool canManageBilling;
+
+        [ObservableProperty]
+        private bool canSubscribe;
+
+        [ObservableProperty]
+        private string? lifetimeText;
+
+        /// <summary>
+        /// Uses the same check as the account message: with an identifier present the hint starts
+        /// as "refreshing", and without one it starts empty.
+        /// </summary>
+        [ObservableProperty]
+        private string offersHint =
+            PidStore.Absent ? string.Empty : "Actualisation des extras en cours…";
+
+        [ObservableProperty]
+        private bool showPaymentChoice;
+
+        [ObservableProperty]
+        private string paymentMethod;
+
+        [ObservableProperty]
+        private bool cloudOpen;
+
+        /// <summary>
+        /// CloudCanSend depends on this value, so the generated setter also raises CloudCanSend's
+        /// change notification. Without that, bindings to CloudCanSend go stale.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(CloudCanSend))]
+        private bool cloudBusy;
+
+        [ObservableProperty]
+        private bool cloudLoading;
+
+        [ObservableProperty]
+        private string cloudMessage = string.Empty;
+
+        [ObservableProperty]
+        private bool cloudMessageIsError;
+
+        [ObservableProperty]
+        private string cloudUsageText = "Non mesuré";
+
+        [ObservableProperty]
+        private double cloudUsage;
+
+        [ObservableProperty]
+        private bool cloudUsageHigh;
+
+        [ObservableProperty]
+        private string cloudCountsText = "0 projets · 0 Mo utilisés.";
+
+        [ObservableProperty]
+        private string cloudPlanText = "Plan inconnu.";
+
+        /// <summary>
+        /// This also feeds CloudCanSend, so this field and CloudBusy both need the notification.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(CloudCanSend))]
+        private bool cloudCanUpload;
+
+        [ObservableProperty]
+        private bool cloudAvailable;
+
+        [ObservableProperty]
+        private bool cloudEmpty;
+
+        [ObservableProperty]
+        private string cloudOffersHint = string.Empty;
+
+        [ObservableProperty]
+        private bool cloudCanManage;
+        [ObservableProperty]
+        private string? cloudTransferText = "Non mesuré";
+        [ObservableProperty]
+        private double cloudTransfer;
+        [ObservableProperty]
+        private string? cloudAccountText = "Auto-sauvegarde inactive.";
+
+        // --- Projet courant ---
+
+        [ObservableProperty]
+        private MainViewModel active = null!;
+
+        [ObservableProperty]
+        private string? projectPath = string.Empty;
+
+        [ObservableProperty]
+        private string projectStatus = string.Empty;
+
+        [ObservableProperty]
+        private bool hasUnsavedChanges;
+
+        [ObservableProperty]
+        private bool projectsOpen;
+
+        [ObservableProperty]
+        private bool projectsLoading;
+
+        [ObservableProperty]
+        private string projectsTitle = "Projets";
+
+        [ObservableProperty]
+        private string projectsSubtitle = "Projets distants et sauvegardes automatiques.";
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace JalneLor.App.Views
+{
+    public partial class ActionBar : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; this view has no logic of its own.
+        /// </summary>
+        public ActionBar()
+        {
+            InitializeComponent();
+        }
+    }
+}
