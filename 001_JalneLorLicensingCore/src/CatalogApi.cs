@@ -30,7 +30,20 @@ namespace JalneLor.Licensing.Core
         int MaxDevices,
         List<CatalogPrice> Prices,
         List<CatalogFeature> Features,
-        CatalogPrice? Lifetime = null);
+        CatalogPrice? Lifetime = null)
+    {
+        /// <summary>The plan's grant of a feature; null when the plan does not list it.</summary>
+        public CatalogFeature? Feature(string key) => Features?.FirstOrDefault(f => f.Key == key);
+
+        /// <summary>Display text of a feature's allowance, e.g. « 20 exports STL par mois ».</summary>
+        public string FeatureValue(string key, string label) => Feature(key) switch
+        {
+            null or { Allowed: false } => "sans " + label,
+            { Limit: null } => label + " illimités",
+            { Limit: var n, Reset: "month" } => $"{n} {label} par mois",
+            { Limit: var n } => $"{n} {label}",
+        };
+    }
 
     /// <summary>A request to start a renewal / one-time checkout via the billing API.</summary>
     public sealed record CheckoutRequest(

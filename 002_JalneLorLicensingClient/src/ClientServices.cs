@@ -15,12 +15,6 @@ public sealed record Decision(
     public static Decision Denied(string reason, string? upsell = null) => new(false, reason, UpsellPlan: upsell);
 }
 
-/// <summary>Horloge injectable pour les tests.</summary>
-public interface IClock
-{
-    long UtcUnixSeconds { get; }
-}
-
 public sealed class SystemClock : IClock
 {
     public long UtcUnixSeconds => DateTimeOffset.UtcNow.ToUnixTimeSeconds();

@@ -13,21 +13,21 @@ public static class FreePack
     public static FeatureGrant Grant(string featureId)
         => Entitlements.TryGetValue(featureId, out var g)
             ? g
-            : new FeatureGrant(Allowed: false, Remaining: null, ResetAt: null, Price: null, false);
+            : new FeatureGrant(Allowed: false, Limit: null, Remaining: null, ResetUnix: null, false);
 
     /// <summary>Droits du pack gratuit — exposés pour les tests.</summary>
     public static IReadOnlyDictionary<string, FeatureGrant> Entitlements { get; } =
         new Dictionary<string, FeatureGrant>
         {
-            ["project.max"]        = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, false),
-            ["project.create"]     = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, true),
-            ["stl.import"]         = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, true),
-            ["stl.export"]         = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, true),
-            ["stone.simulate"]     = new(Allowed: true,  Remaining: 1, ResetAt: null, Price: null, false),
-            ["serti.insert"]       = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, false),
-            ["serti.type.all"]     = new(Allowed: false, Remaining: null, ResetAt: null, Price: null, false),
-            ["vent.max"]           = new(Allowed: true,  Remaining: 2, ResetAt: null, Price: null, false),
-            ["goldpour.sim"]       = new(Allowed: false, Remaining: null, ResetAt: null, Price: null, false),
-            ["users.count"]        = new(Allowed: true,  Remaining: 1, ResetAt: null, Price: null, false),
+            ["project.max"]        = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, false),
+            ["project.create"]     = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, true),
+            ["stl.import"]         = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, true),
+            ["stl.export"]         = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, true),
+            ["stone.simulate"]     = new(Allowed: true,  Limit: 1, Remaining: null, ResetUnix: null, false),
+            ["serti.insert"]       = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, false),
+            ["serti.type.all"]     = new(Allowed: false, Limit: null, Remaining: null, ResetUnix: null, false),
+            ["vent.max"]           = new(Allowed: true,  Limit: 2, Remaining: null, ResetUnix: null, false),
+            ["goldpour.sim"]       = new(Allowed: false, Limit: null, Remaining: null, ResetUnix: null, false),
+            ["users.count"]        = new(Allowed: true,  Limit: 1, Remaining: null, ResetUnix: null, false),
         };
 }

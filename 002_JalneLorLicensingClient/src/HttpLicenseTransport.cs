@@ -84,21 +84,21 @@ public sealed class HttpLicenseTransport : ILicenseTransport
     /// <summary>
     /// The audience is escaped so that '&amp;' or '=' in it cannot add query parameters.
     /// </summary>
-    public Task<List<DeviceInfo>> ListDevicesAsync(string aud, CancellationToken ct) =>
+    public Task<List<DeviceInfo>> ListDevicesAsync(string aud, CancellationToken ct = default) =>
         SendAsync<List<DeviceInfo>>(HttpMethod.Get,
             $"v1/devices?aud={Uri.EscapeDataString(aud)}", null, auth: true, ct)!;
 
-    public Task<List<CatalogPlan>> GetCatalogAsync(string aud, CancellationToken ct) =>
+    public Task<List<CatalogPlan>> GetCatalogAsync(string aud, CancellationToken ct = default) =>
         SendAsync<List<CatalogPlan>>(HttpMethod.Get,
             $"v1/catalog/{Uri.EscapeDataString(aud)}", null, auth: false, ct)!;
 
     // ── Session élargie ──
-    public Task RegisterAsync(string email, string password, CancellationToken ct)
+    public Task RegisterAsync(string email, string password, CancellationToken ct = default)
     {
         // An empty language is sent as null rather than "".
         var lang = ClientText.Language.Length > 0 ? ClientText.Language : null;
         return SendAsync<object?>(HttpMethod.Post, "v1/auth/register",
-            new RegisterRequest(email, password, Language: lang), auth: false, ct);
+            new RegisterRequest(email, password, Lang: lang), auth: false, ct);
     }
 
     public Task<string> StartCheckoutAsync(string aud, string plan, string interval,
@@ -106,29 +106,29 @@ public sealed class HttpLicenseTransport : ILicenseTransport
         StartCheckoutAsync(aud, plan, interval, null, ct);
 
     public async Task<string> StartCheckoutAsync(string aud, string plan, string interval,
-                                                 string? provider, CancellationToken ct)
+                                                 string? provider, CancellationToken ct = default)
     {
         var resp = await SendAsync<BillingRedirect>(HttpMethod.Post, "v1/billing/checkout",
             new CheckoutRequest(aud, plan, interval, provider), auth: true, ct);
         return resp!.Url;
     }
 
-    public async Task<string> OpenBillingPortalAsync(CancellationToken ct)
+    public async Task<string> OpenBillingPortalAsync(CancellationToken ct = default)
     {
         var resp = await SendAsync<BillingRedirect>(HttpMethod.Post, "v1/billing/portal",
             null, auth: true, ct);
         return resp!.Url;
     }
 
-    public Task<BillingSummary> GetBillingSummaryAsync(string aud, CancellationToken ct) =>
+    public Task<BillingSummary> GetBillingSummaryAsync(string aud, CancellationToken ct = default) =>
         SendAsync<BillingSummary>(HttpMethod.Get,
             $"v1/billing/summary?aud={Uri.EscapeDataString(aud)}", null, auth: true, ct)!;
 
-    public Task RemoveDeviceAsync(string id, CancellationToken ct) =>
+    public Task RemoveDeviceAsync(string id, CancellationToken ct = default) =>
         SendAsync<object?>(HttpMethod.Delete,
             $"v1/devices/{Uri.EscapeDataString(id)}", null, auth: true, ct);
 
-    public Task ForgotPasswordAsync(string email, CancellationToken ct) =>
+    public Task ForgotPasswordAsync(string email, CancellationToken ct = default) =>
         SendAsync<object?>(HttpMethod.Post, "v1/auth/password/forgot",
             new ForgotPasswordRequest(email), auth: false, ct);
 

@@ -95,7 +95,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
         EntitlementToken? t; LicenseState s;
         lock (_gate) { t = _token; s = _state; }
         // The token's plan applies only in Active or Grace; otherwise the fallback plan governs.
-        return (s is LicenseState.Active or LicenseState.Grace) && t != null ? t.Plan : _opt.FallbackPlan;
+        return (s is LicenseState.Active or LicenseState.OfflineGrace) && t != null ? t.Plan : _opt.FallbackPlan;
     }
     /// <summary>Online-first: refresh if close to / past expiry, then evaluate; offline => cache rules.</summary>
     public Task<Decision> CanExecuteAsync(string featureId, CancellationToken ct = default) =>
@@ -125,7 +125,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
             catch (TransportUnavailableException) { SetState(EvaluateOffline()); }   // network drop => offline ledger path
             catch (LicenseDeniedException e) { LastError = e.Message; return Decision.Denied(e.Message, null); }
         }
-        if (State == LicenseState.Grace)
+        if (State == LicenseState.OfflineGrace)
         {
             // The ledger is keyed per reset window, so a new window starts at 0 used. The token's
             // Remaining is preferred over the full limit.
@@ -165,7 +165,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
         // Re-verify on every load: the cache lives on an untrusted filesystem and must not be trusted as-is.
         long now = _clock.UtcUnixSeconds, lastServer = Load(KLastServer);
         // Cached tokens have no challenge, so no nonce is checked.
-        if (_verifier.Verify(tok, null, _device.DeviceId, now, lastServer, out var t, out _, _opt.ClockSkewSeconds, cachedLoad: true))
+        if (_verifier.Verify(tok, null, _device.DeviceId, now, lastServer, out var t, out _, _opt.ClockSkewSeconds, ignoreExpiry: true))
         { _token = t; _state = EvaluateOffline(); return; }
         _state = LicenseState.Tampered;      // corrupt/forged/rolled-back cache
     }
@@ -173,7 +173,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
     {
         EntitlementToken? t; LicenseState s;
         lock (_gate) { t = _token; s = _state; }
-        if ((s == LicenseState.Active || s == LicenseState.Grace) && t != null)
+        if ((s == LicenseState.Active || s == LicenseState.OfflineGrace) && t != null)
             return t.Entitlements.TryGetValue(featureId, out var g) ? g : new FeatureGrant(false, null, null, null, false);
         return _opt.FallbackEntitlements.TryGetValue(featureId, out var f) ? f : new FeatureGrant(false, null, null, null, false);
     }
@@ -183,13 +183,13 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
         if (t == null) return LicenseState.NotActivated;
         // Re-evaluate against immutable cached bytes and a non-regressing trusted clock (device-bound).
         long now = _clock.UtcUnixSeconds, lastServer = Load(KLastServer);
-        if (!_verifier.Verify(_store.Load(KToken) ?? "", null, _device.DeviceId, now, lastServer, out _, out _, _opt.ClockSkewSeconds, cachedLoad: true))
+        if (!_verifier.Verify(_store.Load(KToken) ?? "", null, _device.DeviceId, now, lastServer, out _, out _, _opt.ClockSkewSeconds, ignoreExpiry: true))
             return LicenseState.Tampered;
         long graceEnd = Load(KLastRefresh) + t.GraceSeconds;
         // Taking the larger of the server floor and the local clock means a clock set back before
         // the last server time cannot stretch grace. Example: last refresh 1000, GraceSeconds 600,
         // so grace ends at 1600; now 1500 gives Grace and now 1601 gives GraceExpired.
-        return Math.Max(lastServer, now) <= graceEnd ? LicenseState.Grace : LicenseState.GraceExpired;
+        return Math.Max(lastServer, now) <= graceEnd ? LicenseState.OfflineGrace : LicenseState.OfflineExpired;
     }
     private static LicenseState MapServerState(LicenseState s) => s;
     private bool NeedsRefresh() { EntitlementToken? t; LicenseState s; lock (_gate) { t = _token; s = _state; }
@@ -200,7 +200,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
         return _clock.UtcUnixSeconds >= t.Exp; }
     private string DenyReason(string featureId) => State switch
     {
-        LicenseState.GraceExpired     => ClientText.T("Hors-ligne depuis trop longtemps : reconnectez-vous pour réactiver cette fonction."),
+        LicenseState.OfflineExpired     => ClientText.T("Hors-ligne depuis trop longtemps : reconnectez-vous pour réactiver cette fonction."),
         LicenseState.Expired          => ClientText.T("Abonnement expiré."),
         LicenseState.Revoked          => ClientText.T("Licence révoquée."),
         LicenseState.Suspended        => ClientText.T("Licence suspendue (vérifiez votre paiement)."),
