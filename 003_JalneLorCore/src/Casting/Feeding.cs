@@ -68,7 +68,7 @@ public sealed class MetalResult
     {
         // La mauvaise alimentation s'affiche entière ; ses deux causes, retassure et manque,
         // suivent le niveau de remplissage.
-        if (kind == FeedIssue.MauvaiseAlimentation) return SurfaceNets.FromMask(Grid, Unfed);
+        if (kind == FeedIssue.Unfed) return SurfaceNets.FromMask(Grid, Unfed);
         var t = Threshold(level);
         var source = kind == FeedIssue.Shrinkage ? Shrinkage : Misrun;
         var mask = new bool[Grid.Count];

@@ -1,5 +1,4 @@
 using JalneLor.Core.Geometry;
-using JalneLor.Core.Geometry.Bvh;
 
 namespace JalneLor.Core.Casting;
 
@@ -423,7 +422,7 @@ public static class LidCutter
             var kept = ConvexBoolean.Intersect(b, modified);
             // With no overlap, the body comes back whole as the inside part.
             if (kept.TriangleCount == 0) return (kept, b);
-            var cut = Builder.SubtractAll(b, modified);
+            var cut = Builder.SubtractAll(b, new[] { modified });
             int n = MeshTools.CountOpenEdges(kept) + MeshTools.CountOpenEdges(cut);
             // Repair happens only past twice the body's open edges, so a closed body must come out
             // closed to stop early.

@@ -176,9 +176,9 @@ public static class Magnet
         // Multiplied on the left, the correction acts in world space: it turns the chosen contact
         // direction onto -n on top of the current rotation.
         var rot = Quat.Between(r.Rotate(contact), -n) * r;
-        var attached = piece with { Attached = true, Anchor = p, AnchorNormal = n, ContactNormal = contact, ContactPoint = contactP };
-        attached.Sink = Math.Clamp(sink ?? piece.Sink, MinSink, MaxSink);
-        attached.Pose = new Pose(rot, piece.Pose.Scale, piece.Pose.Translation);
+        var attached = piece with { Attached = true, Anchor = p, AnchorNormal = n, ContactNormal = contact, ContactPoint = contactP,
+            Sink = Math.Clamp(sink ?? piece.Sink, MinSink, MaxSink),
+            Pose = new Pose(rot, piece.Pose.Scale, piece.Pose.Translation) };
         // Seat has to run last, because the centre it computes depends on the new rotation and
         // sink.
         return Seat(attached);

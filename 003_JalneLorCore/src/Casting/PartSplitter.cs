@@ -62,8 +62,8 @@ public static class PartSplitter
             double far = Math.Max(kept.GetBounds().Size.Length, removed.GetBounds().Size.Length) + 10;
             for (int i = 0; i < features.Count; i++)
             {
-                double dk = bvhKept.Closest(features[i], far)?.dist ?? double.MaxValue;
-                double dr = bvhRemoved.Closest(features[i], far)?.dist ?? double.MaxValue;
+                double dk = bvhKept.Closest(features[i], far)?.Distance ?? double.MaxValue;
+                double dr = bvhRemoved.Closest(features[i], far)?.Distance ?? double.MaxValue;
                 // On a tie the feature stays with the kept part.
                 onRemoved[i] = dr < dk;
             }

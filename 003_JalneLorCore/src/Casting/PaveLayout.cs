@@ -43,7 +43,7 @@ public sealed class PaveLayout
             var m = s.Master;
             // Frames stay index-aligned with stones.
             frames.Add(s.Frame);
-            stones.Add(ToolFactory.Stone(s.Frame, m.StoneDiameter, m.SeatDepth, 0.02, 0.5, false));
+            stones.Add(ToolFactory.Stone(s.Frame, m.StoneDiameter, m.SeatDepth, 0.02, 0.5, false, Array.Empty<(double, double)>(), 0, 0, null!));
         }
         var grains = new List<ConvexSolid>();
         foreach (var g in Grains)

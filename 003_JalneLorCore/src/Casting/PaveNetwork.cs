@@ -303,7 +303,7 @@ public static class PaveNetwork
             var w = f.ToWorld(radius * Math.Cos(a), radius * Math.Sin(a), 0);
             var h = probe.ProjectAlong(w, f.N, reach);
             if (!h.HasValue) return false;
-            double h0 = Vec3.Dot(h.Value.point - f.Origin, f.N);
+            double h0 = Vec3.Dot(h.Value.Point - f.Origin, f.N);
             // Every rim sample must hit the surface within drop below and rise above the seat
             // plane.
             if (h0 < -drop || h0 > rise) return false;

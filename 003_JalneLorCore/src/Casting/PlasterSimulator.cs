@@ -84,7 +84,7 @@ public static class PlasterSimulator
         var feeders = p.Sprues.Count > 0
             ? (Bounds?)VoxelModel.FeederBounds(p, 1.0 + p.Sprues.Max(s => s.Diameter))
             : null;
-        var model = VoxelModel.Build(p, feeders: feeders, hollows: true, channels: true, purge: true);
+        var model = VoxelModel.Build(p, extend: feeders, hollowFeeders: true);
         // Analyze reports progress between 0.15 and 0.75; the orientation trials then cover 0.78
         // to 0.98.
         var r = Analyze(model, p.Up.Normalized(), vacuum, progress, 0.15, 0.75, model.Channels);

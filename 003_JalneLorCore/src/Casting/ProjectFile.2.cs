@@ -84,8 +84,8 @@ public static class ProjectFile
                 },
                 ["hollowData"] = hollow == null ? null : E(hollow, "h"),
                 ["appliedCuts"] = new JsonArray(p.AppliedCuts.Select(c => (JsonNode)new JsonArray(
-                    Num(c.Point.X), Num(c.Point.Y), Num(c.Point.Z),
-                    Num(c.Axis.X), Num(c.Axis.Y), Num(c.Axis.Z))).ToArray()),
+                    Num(c.point.X), Num(c.point.Y), Num(c.point.Z),
+                    Num(c.normal.X), Num(c.normal.Y), Num(c.normal.Z))).ToArray()),
                 ["vents"] = Features(p.Vents),
                 ["stones"] = Features(p.Stones),
                 ["paves"] = Features(p.Paves),
@@ -482,7 +482,7 @@ public static class ProjectFile
     private static PropertyInfo[] Props(Type t) =>
         _props.GetOrAdd(t, static type => type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
             .Where(pi => pi.CanRead && pi.GetSetMethod() is not null && pi.GetIndexParameters().Length == 0)
-            .OrderBy(pi => pi.Name == nameof(VentPatch.Diameter) ? 0 : 1)
+            .OrderBy(pi => pi.Name == nameof(StoneSeat.Diameter) ? 0 : 1)
             .ThenBy(pi => pi.Name, StringComparer.Ordinal)
             .ToArray());
 

@@ -16,7 +16,7 @@ public static class SpruePlanner
         IProgress<(string status, double frac)>? progress = null)
     {
         progress?.Report((I18n.Loc.T("Analyse des épaisseurs"), 0.1));
-        VoxelModel model = VoxelModel.Build(p, withTree: true);
+        VoxelModel model = VoxelModel.Build(p, includeSprues: true);
         VoxelGrid g = model.Grid;
         // dist holds half-thicknesses, so thicknesses below are doubled.
         float[] dist = g.DistanceTransform(model.Metal);

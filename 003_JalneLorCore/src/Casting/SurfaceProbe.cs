@@ -23,7 +23,7 @@ public sealed class SurfaceProbe
     /// <summary>Build a probe over a model: its outer skin, plus (if any) its core,
     /// so that the core is found here as well and never answers as outer surface. The
     /// source is cloned before the core is appended, so the caller's model is left as it was.</summary>
-    public SurfaceProbe(Mesh source, Mesh innerShell)
+    public SurfaceProbe(Mesh source, Mesh? innerShell = null)
     {
         Source = source;
         Inner = innerShell;

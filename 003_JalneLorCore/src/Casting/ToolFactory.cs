@@ -161,7 +161,7 @@ public static class ToolFactory
         return null;
     }
 
-    public static (ConvexSolid, ConvexSolid) SprueTools(Sprue s)
+    public static (ConvexSolid Sprue, ConvexSolid? Bezel) SprueTools(Sprue s)
     {
         var f = s.Frame;
         var radius = s.Diameter / 2;
