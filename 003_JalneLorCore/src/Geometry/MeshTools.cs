@@ -142,7 +142,10 @@ public static class MeshTools
             var border = new HashSet<int>();
             foreach (var (e, n) in uses) if (n == 1) { border.Add(e.Item1); border.Add(e.Item2); }
             var grid = new Dictionary<(long, long, long), List<int>>();
-            double cell = Math.Max(tol * 64, 1e-6);
+            // Cells about as large as the border edges, so an edge looks through a few cells only.
+            double sum = 0; int borderEdges = 0;
+            foreach (var (e, n) in uses) if (n == 1) { sum += (m.Vertices[e.Item1] - m.Vertices[e.Item2]).Length; borderEdges++; }
+            double cell = Math.Max(tol * 4, borderEdges > 0 ? sum / borderEdges : tol * 4);
             (long, long, long) Cell(Vec3 p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
             foreach (var v in border)
             {
@@ -165,7 +168,6 @@ public static class MeshTools
                     if (l2 <= tol * tol) continue;
                     var box = Bounds.Empty; box.Include(pa); box.Include(pb); box = box.Inflate(tol);
                     var (x0, y0, z0) = Cell(box.Min); var (x1, y1, z1) = Cell(box.Max);
-                    if ((x1 - x0 + 1) * (y1 - y0 + 1) * (z1 - z0 + 1) > 4096) continue;
                     var on = new List<(double T, int V)>();
                     for (long x = x0; x <= x1; x++)
                         for (long y = y0; y <= y1; y++)

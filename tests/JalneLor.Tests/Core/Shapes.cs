@@ -26,8 +26,8 @@ public static class Shapes
         return s;
     }
 
-    /// <summary>Two 6 mm cubes joined by a 1 mm square bar 4 mm long, along x.</summary>
-    public static Mesh Dumbbell() => MeshTools.Merge(new[]
+    /// <summary>Two 6 mm cubes joined by a 1 mm square bar 4 mm long, along x, fused into one shell.</summary>
+    public static Mesh Dumbbell() => MeshUnion.Union(new[]
     {
         Box(new Vec3(0, 0, 0), new Vec3(6, 6, 6)),
         Box(new Vec3(5.5, 2.5, 2.5), new Vec3(10.5, 3.5, 3.5)),
