@@ -114,18 +114,65 @@ public static class MeshTools
         return r;
     }
 
-    /// <summary>Removes, in place, triangles whose area is at most <paramref name="minArea"/>.</summary>
+    /// <summary>
+    /// Removes, in place, triangles whose area is at most <paramref name="minArea"/>. A tiny one (all edges
+    /// shorter than ten times the square root of the area limit) is collapsed to a point, which its neighbours
+    /// share; a flat one whose corner lies on its long edge leaves that corner on the neighbour's edge, and the
+    /// neighbour is split there. Either way the surface stays closed.
+    /// </summary>
     public static void RemoveDegenerate(Mesh m, double minArea)
     {
-        var keep = new List<int>(m.Indices.Count);
+        double small2 = 100 * Math.Max(minArea, 0);
+        var parent = Enumerable.Range(0, m.VertexCount).ToArray();
+        var removed = new bool[m.VertexCount];
+        var flat = new bool[m.TriangleCount];
+        bool anyFlat = false, anyTiny = false;
         for (int t = 0; t < m.TriangleCount; t++)
         {
             var (a, b, c) = m.Triangle(t);
-            if (Vec3.Cross(b - a, c - a).Length * 0.5 <= minArea) continue;
-            keep.Add(m.Indices[3 * t]); keep.Add(m.Indices[3 * t + 1]); keep.Add(m.Indices[3 * t + 2]);
+            if (Vec3.Cross(b - a, c - a).Length * 0.5 > minArea) continue;
+            flat[t] = true;
+            if (Math.Max((b - a).LengthSquared, Math.Max((c - b).LengthSquared, (a - c).LengthSquared)) <= small2)
+            {
+                int r0 = Find(parent, m.Indices[3 * t]);
+                for (int k = 1; k < 3; k++) { int r = Find(parent, m.Indices[3 * t + k]); if (r != r0) parent[r] = r0; }
+                anyTiny = true;
+            }
+            else
+            {
+                for (int k = 0; k < 3; k++) removed[m.Indices[3 * t + k]] = true;
+                anyFlat = true;
+            }
+        }
+        if (anyTiny)
+        {
+            // Each collapsed cluster moves to its centre.
+            var size = new int[m.VertexCount];
+            for (int v = 0; v < m.VertexCount; v++) size[Find(parent, v)]++;
+            var sum = new Dictionary<int, Vec3>();
+            for (int v = 0; v < m.VertexCount; v++)
+            {
+                int r = Find(parent, v);
+                if (size[r] > 1) sum[r] = sum.GetValueOrDefault(r) + m.Vertices[v];
+            }
+            foreach (var (r, p) in sum) m.Vertices[r] = p / size[r];
+        }
+        var keep = new List<int>(m.Indices.Count);
+        for (int t = 0; t < m.TriangleCount; t++)
+        {
+            int a = Find(parent, m.Indices[3 * t]), b = Find(parent, m.Indices[3 * t + 1]), c = Find(parent, m.Indices[3 * t + 2]);
+            if (a == b || b == c || a == c) continue;
+            if (flat[t] && !anyTiny) continue;
+            if (flat[t])
+            {
+                var (pa, pb, pc) = (m.Vertices[a], m.Vertices[b], m.Vertices[c]);
+                if (Vec3.Cross(pb - pa, pc - pa).Length * 0.5 <= minArea) continue;
+            }
+            keep.Add(a); keep.Add(b); keep.Add(c);
         }
         m.Indices.Clear();
         m.Indices.AddRange(keep);
+        if (anyFlat) RepairTJunctions(m, Tolerance.TJunction, 2, removed);
     }
 
     /// <summary>
