@@ -33,6 +33,25 @@ public class MeshAlgorithmTests
     }
 
     [Fact]
+    public void Edge_split_refines_long_edges_and_stays_closed()
+    {
+        var cube = Shapes.Cube();
+        var fine = EdgeSplit.Refined(cube, 3);
+        Assert.True(fine.TriangleCount > 12 * 4);
+        Assert.Equal(0, MeshTools.CountOpenEdges(fine));
+        Assert.Equal(1000, fine.SignedVolume(), 6);
+        Assert.All(Enumerable.Range(0, fine.TriangleCount), t =>
+        {
+            var (a, b, c) = fine.Triangle(t);
+            Assert.True(Math.Max((b - a).Length, Math.Max((c - b).Length, (a - c).Length)) <= 2 + 1e-9);   // level floor(log2 3) = 1: edges ≤ 2
+        });
+        Assert.Same(fine, EdgeSplit.Refined(cube, 3));        // cached per mesh and level
+        // Across the z axis only the x and y extent counts: vertical sides are not cut along z.
+        var across = EdgeSplit.Refined(Shapes.Box(Vec3.Zero, new Vec3(1, 1, 10)), 2, Vec3.UnitZ);
+        Assert.Equal(12, across.TriangleCount);
+    }
+
+    [Fact]
     public void Split_components_and_count_open_edges()
     {
         var two = MeshTools.Merge(new[] { Shapes.Cube(), Shapes.Box(new Vec3(20, 0, 0), new Vec3(21, 1, 1)) });
