@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using JalneLor.Core;
 using JalneLor.Core.Geometry;
-using JalneLor.Core.I18n;
 using System.Windows.Media.Media3D;
 
 namespace JalneLor.App.Scene;

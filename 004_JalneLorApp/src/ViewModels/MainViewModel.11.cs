@@ -5,7 +5,6 @@ using JalneLor.App;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.I18n;
 using CommunityToolkit.Mvvm.Input;
-using HelixToolkit.Wpf;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

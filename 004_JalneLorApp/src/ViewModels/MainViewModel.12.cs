@@ -7,18 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using JalneLor.App.Presentation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalneLor.App;
-using JalneLorPrefs = JalneLor.App.Preferences;
 using JalneLor.Core;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
-using JalneLor.Core.Hollow;
-using JalneLor.Core.Io;
-using JalneLor.Core.Jewelry;
-using JalneLor.Core.Manufacturing;
 using Loc = JalneLor.Core.I18n.Loc;
 
 namespace JalneLor.App.ViewModels;
@@ -296,22 +290,17 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private bool _branchMode;
     [ObservableProperty] private Branch? _selectedBranch;
-    [ObservableProperty] private int _selectedHandle = -1;
 
     // ---------- Calculs longs : barre du haut + onglet Avancement ----------
 
     [ObservableProperty] private CalcJob? _mainCalc;
     [ObservableProperty] private CalcJob? _stepCalc;
     [ObservableProperty] private bool _calcTrayOpen;
-    [ObservableProperty] private string _pillTitle = "";
     [ObservableProperty] private string _pillDetail = "";
     [ObservableProperty] private double _pillProgress;
-    [ObservableProperty] private string _pillState = "";
 
     // Simulation du métal : le résultat, le niveau du bain, la coulée, le vide et le total d'or
     [ObservableProperty] private MetalResult? _metalSim;
-    [ObservableProperty] private double _metalLevel;
     [ObservableProperty] private bool _isPouring;
-    [ObservableProperty] private bool _metalVacuum;
     [ObservableProperty] private string _goldTotal = "";
 }

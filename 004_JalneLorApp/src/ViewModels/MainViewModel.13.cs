@@ -2,20 +2,7 @@ using System.Windows;
 using System.Windows.Media.Media3D;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalneLor.App.Messaging;
-using JalneLor.App.Snippets;
-using JalneLor.App.Rendering;
-using JalneLor.Core.Contributions;
 using JalneLor.Core.Geometry;
-using JalneLor.Core.Persistence;
-using JalneLor.Core.Export;
-using JalneLor.Core.Knowledge;
-using JalneLor.Core.Licensing;
-using JalneLor.Core.Metal;
-using JalneLor.Core.Mold;
-using JalneLor.Core.Safety;
-using JalneLor.Core.Stl;
-using JalneLor.Core.Supports;
 using JalneLor.Core.Casting;
 
 namespace JalneLor.App.ViewModels;
@@ -35,25 +22,13 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial string GoldInjected { get; set; } = Loc.T("modal.gold.injected");
 
-    // Aviso do card de props conforme o metal.
-    [ObservableProperty]
-    public partial string MetalVerdict { get; set; }
 
-    // Avisos do metal (ml 2A): última metalurgia + conclusão do gate.
-    [ObservableProperty]
-    public partial string MetalLast { get; set; }
 
     // true = parede segura → card ciano (`ok`); false = crítico → vermelho (`warn`)
     [ObservableProperty]
     public partial bool MetalOk { get; set; } = true;
 
-    // "Nunca chegue ao crítico" (ml 3B): titulo do card de conselho ("" = sem conselho; +N = mais).
-    [ObservableProperty]
-    public partial string MetalAdviceTitle { get; set; }
 
-    // ---- estado mutável (ex-campos) ----
-    [ObservableProperty]
-    public partial Step CurrentStep { get; set; } = Step.Welcome;
 
     [ObservableProperty]
     public partial bool IsBusy { get; set; }
@@ -73,10 +48,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool XRay { get; set; }
 
-    [ObservableProperty]
-    public partial bool ShowFeatures { get; set; }
-    [ObservableProperty]
-    public partial string Toast { get; set; } = "";
     // Toast do export: esmeralda + feedback tátil quando conclui.
     [ObservableProperty]
     public partial bool ToastDone { get; set; }
@@ -106,8 +77,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool HasModel { get; set; }
 
-    [ObservableProperty]
-    public partial Alloy SelectedAlloy { get; set; }
 
     // ---- tabs (step 3 = Vazamento & Vácuo; step 4 = Caixa; step 5 = Embutir) ----
     [ObservableProperty]
@@ -124,9 +93,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial CutPlane SelectedCut { get; set; }
 
-    // Pré-visualização do plano de corte (qual eixo/posição/orientação) em 3D.
-    [ObservableProperty]
-    public partial string NewCutAxis { get; set; } = "";
 
     /// <summary>
     /// Replacing the list raises change notification, but editing the inner lists in place does
@@ -143,16 +109,6 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     public partial BuildResult Result { get; set; }
-    [ObservableProperty]
-    public partial bool ShowResult { get; set; }
-    /// <summary>
-    /// Starts as null, like MetalVerdict and MetalLast, while most other text properties start as
-    /// "". Bindings see null until the first assignment.
-    /// </summary>
-    [ObservableProperty]
-    public partial string ResultSummary { get; set; }
-    [ObservableProperty]
-    public partial string ResultNotes { get; set; }
     [ObservableProperty]
     public partial bool SimulateStones { get; set; }
 }

@@ -11,13 +11,10 @@ namespace JalneLor.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-/// <summary>Texte principal de l'en-tête (modèle en cours ou bienvenue).</summary>
-[ObservableProperty] private string _backgroundText = null!;
 
 /// <summary>Vrai une fois une pièce ouverte (change l'en-tête).</summary>
 [ObservableProperty] private bool _hasBackground;
 
-[ObservableProperty] private string _journeyText = SpetAppStrings.JourneyText;
 
 [ObservableProperty] private double _journeyProgress;
 
@@ -26,13 +23,10 @@ public partial class MainViewModel : ObservableObject
 /// <summary>Aide ouverte.</summary>
 [ObservableProperty] private bool _helpOpen;
 
-[ObservableProperty] private string _inspector = SpetAppStrings.InspectorEmpty;
 
 /// <summary>Kicker de section de l'inspecteur (au-dessus du titre).</summary>
 [ObservableProperty] private string _inspectorKicker = "";
 
-/// <summary>Titre de section de l'inspecteur.</summary>
-[ObservableProperty] private string _inspectorTitle = SpetAppStrings.InspectorTitle;
 
 [ObservableProperty] private string _inspectorChip = "";
 
@@ -47,12 +41,9 @@ public partial class MainViewModel : ObservableObject
 /// <summary>Évent sélectionné dans la liste. <c>null</c> sans évent choisi.</summary>
 [ObservableProperty] private VentPatch? _selectedVent;
 
-/// <summary>Ligne d'état de l'aperçu d'évent.</summary>
-[ObservableProperty] private string _ventPreviewStatus = SpetAppStrings.Empty;
 
 [ObservableProperty] private bool _sectionOn;
 
-[ObservableProperty] private string _sectionAxis = "x";
 
 [ObservableProperty] private double _sectionOffset;
 
@@ -60,7 +51,6 @@ public partial class MainViewModel : ObservableObject
 
 [ObservableProperty] private bool _finalOn;
 
-[ObservableProperty] private string _viewStatus = SpetAppStrings.Empty;
 
 partial void OnBranchModeChanged(bool value)
 {

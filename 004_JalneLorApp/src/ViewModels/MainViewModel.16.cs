@@ -4,14 +4,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using HelixToolkit.Wpf;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.I18n;
-using JalneLor.Core.Printing;
-using JalneLor.Core.Settings;
-using JalneLor.Core.Simulation;
-using JalneLor.Core.Voronoi;
 
 namespace JalneLor.App.ViewModels;
 
@@ -88,7 +83,14 @@ public partial class MainViewModel : ObservableObject
         RefreshBranchPanel();
         Notify(SceneChange.Selection);
     }
-    partial void OnPaveModeChanged(bool value) { StoneSelectionChanged(); OnPropertyChanged(nameof(PlacementHint)); }
+    partial void OnPaveModeChanged(bool value)
+    {
+        // Writing the field instead of HoleMode turns hole mode off without a change notification
+        // and without calling OnHoleModeChanged, so the two mode handlers cannot trigger each
+        // other. Hole and pave mode stay mutually exclusive.
+        if (value) _holeMode = false;
+        StoneSelectionChanged(); OnPropertyChanged(nameof(PlacementHint));
+    }
     /// <summary>
     /// Stone and pavé selections exclude each other. Checking the other first avoids a needless
     /// reset, which would run StoneSelectionChanged a second time.

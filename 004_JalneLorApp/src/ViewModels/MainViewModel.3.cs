@@ -2,7 +2,6 @@ using JalneLor.Core.Casting;
 using JalneLor.Core.I18n;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using HelixToolkit.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Linq;

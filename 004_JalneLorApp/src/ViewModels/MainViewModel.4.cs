@@ -5,12 +5,8 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
-using JalneLor.App.Services;
-using JalneLor.Core.Analysis;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
-using JalneLor.Core.Io;
-using JalneLor.Core.Simulation;
 using JalneLor.Core.I18n;
 
 namespace JalneLor.App.ViewModels;
@@ -32,7 +28,6 @@ public partial class MainViewModel : ObservableObject
     /// <summary>Simulations that finished lately, kept for the history.</summary>
     public ObservableCollection<CalcJob> FinishedCalcs { get; } = [];
     [ObservableProperty] private string _pillTitle = Loc.T("Tout est à jour");
-    [ObservableProperty] private string _pillDetail = "";
     [ObservableProperty] private string _pillState = "idle";
 
     // Running calculation tasks, kept so Undo/Redo can stop at once the one they
@@ -40,9 +35,6 @@ public partial class MainViewModel : ObservableObject
     private readonly Dictionary<string, Task> _calcTasks = [];
     [ObservableProperty] private double _metalLevel = 1;
     [ObservableProperty] private bool _metalVacuum = true;
-    [ObservableProperty] private string _goldTotal = "";
-    [ObservableProperty] private string _goldDetail = "";
-    [ObservableProperty] private string _goldInjected = "";
     [ObservableProperty] private string _metalVerdict = "";
     [ObservableProperty] private string _metalLast = "";
     [ObservableProperty] private string _metalAdviceTitle = "";
@@ -54,26 +46,16 @@ public partial class MainViewModel : ObservableObject
 
     public ObservableCollection<StepItem> Steps { get; } = [];
 
-    [ObservableProperty] private string _busyText = "";
     [ObservableProperty] private bool _showFeatures = true;
 
     /// <summary>Toast text, shown as a pill under the toolbar.</summary>
     [ObservableProperty] private string _toast = "";
 
-    [ObservableProperty] private string _modelName = "";
-    [ObservableProperty] private string _dimensions = "";
-    [ObservableProperty] private string _triangleInfo = "";
-    [ObservableProperty] private string _volumeInfo = "";
-    [ObservableProperty] private string _weightInfo = "";
-    [ObservableProperty] private string _modelWarning = "";
     [ObservableProperty] private Alloy _selectedAlloy = Alloys.Default;
-    [ObservableProperty] private string _toastActionLabel = "";
 
     // ===== Cut =====
     public ObservableCollection<CutPartRow> CutParts { get; } = [];
-    [ObservableProperty] private string _undoPartText = "";
     [ObservableProperty] private string _newCutAxis = "Z";
-    [ObservableProperty] private string _cutSummary = "";
 
 
     [ObservableProperty] private bool _showResult = true;
@@ -95,43 +77,30 @@ public partial class MainViewModel : ObservableObject
     public DrillHole NewHole { get; } = new() { Name = Loc.T("Prochains trous") };
 
     [ObservableProperty] private int _hollowQuality = 1;
-    [ObservableProperty] private string _hollowSummary = "";
 
     /// <summary>How much weight removing the inside saves.</summary>
     [ObservableProperty] private string _hollowGain = "";
-    [ObservableProperty] private string _hollowDetail = "";
-    [ObservableProperty] private string _insertHint = "";
 
     private double _attraction = 1.5;
     private int _ringAxis = -1;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(VideoLabel))] private string _videoProgress = "";
 
     /// <summary>What to change to fix the problems the simulation sees.</summary>
     public ObservableCollection<SimAdvice> SimAdvices { get; } = [];
-    [ObservableProperty] private string _simAdviceTitle = "";
-    [ObservableProperty] private string _betterTreeDirection = "";
     [ObservableProperty] private bool _vacuum = true;
     [ObservableProperty] private double _plasterLevel = 1;
-    [ObservableProperty] private string _simFill = "";
-    [ObservableProperty] private string _simVerdict = "";
-    [ObservableProperty] private string _simDetail = "";
     public Sprue NewSprue { get; } = new() { Name = Loc.T("Prochaines tiges"), Diameter = 2.5, Length = 7 };
 
     public IReadOnlyList<int> ProngCounts { get; } = [0, 2, 3, 4, 5, 6, 8];
     public StoneSeat NewStone { get; } = CreateDefaultStone();
     public PaveZone NewPave { get; } = new() { Name = Loc.T("Prochains pavés") };
-    [ObservableProperty] private string _lengthUnit = "mm";
     [ObservableProperty] private bool _keepProportions = true;
     private readonly Stopwatch _busyClock = new();
 
-    [ObservableProperty] private string _busyTitle = "";
-    [ObservableProperty] private string _busyTime = "";
     private readonly List<BackgroundJob> _jobs = [];
 
     [ObservableProperty] private string _backgroundText = "";
     [ObservableProperty] private string _journeyText = "0/9";
-    [ObservableProperty] private string _stepBanner = "";
 
     /// <summary>
     /// Every one of the nine steps has an entry here. Simulation and Coulee share the same tile.
@@ -150,11 +119,7 @@ public partial class MainViewModel : ObservableObject
     };
 
     [ObservableProperty] private string _inspector = "";
-    [ObservableProperty] private string _inspectorKicker = "";
     [ObservableProperty] private string _inspectorTitle = "";
-    [ObservableProperty] private string _inspectorChip = "";
-    [ObservableProperty] private string _inspectorIcon = "cube";
-    [ObservableProperty] private string _actionBar = "";
     public VentPatch NewVent { get; } = new() { Name = Loc.T("Prochains nids") };
     /// <summary>Sides a vent patch can be placed on. "Inside the ring" is the one nothing else can reach: a band on the inner wall.</summary>
     public IReadOnlyList<(HiddenSide Side, string Label)> HiddenSides { get; } =

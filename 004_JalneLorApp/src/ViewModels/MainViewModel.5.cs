@@ -3,11 +3,8 @@ using System.Linq;
 using System.Windows.Media.Media3D;
 using JalneLor.Core.Casting;
 using JalneLor.Core;
-using JalneLor.Core.Casting.Render;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.I18n;
-using JalneLor.App.Services;
-using JalneLor.Core.Export;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -6,11 +6,9 @@ using System.Windows;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalneLor.App.Services;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.I18n;
-using JalneLor.Core.Visualization;
 using static JalneLor.Core.I18n.Loc;
 
 namespace JalneLor.App.ViewModels;

@@ -4,21 +4,14 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Threading;
-using JalneLor.App.Dialogs;
 using JalneLor.App.Licensing;
-using JalneLor.App.Rendering;
-using JalneLor.App.Support;
 using JalneLor.Core;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using ES = JalneLor.Licensing.EntitlementSet;
-using JalneLor.Core.Diagnostics;
 using JalneLor.Core.I18n;
-using FieldBreakdown = JalneLor.Core.Casting.FieldBreakdown;
-using FieldRisk = JalneLor.Core.Casting.FieldRisk;
 
 namespace JalneLor.App.ViewModels;
 

@@ -4,7 +4,6 @@ using JalneLor.App.Licensing;
 using JalneLor.Core.Casting;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.I18n;
-using JalneLor.Core.Text;
 
 namespace JalneLor.App.ViewModels;
 
@@ -305,7 +304,7 @@ public partial class MainViewModel : ObservableObject
     private void Deny(JalneLor.Licensing.Client.Decision d, string? title = null)
     {
         // Without a shell, the refusal reason is shown as a toast.
-        if (Shell != null) Shell.UpsellAsync(d, title);
+        if (Shell != null) Shell.Gate(d, title);
         else ShowToast(d.Reason, 4500);
     }
 

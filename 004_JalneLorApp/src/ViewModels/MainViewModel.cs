@@ -49,7 +49,6 @@ public partial class MainViewModel : ObservableObject
     public const string ShrinkColor = "#F97316";
     public const string MisrunColor = "#8B5CF6";
 
-    public static readonly string Version;
 
     private ProjectState? _state;
     private DispatcherTimer _commitTimer;
@@ -60,61 +59,36 @@ public partial class MainViewModel : ObservableObject
     private string? _actionLabel;
     private ProjectState? _partState;
 
-    [ObservableProperty] private CalcJob? _mainCalc;
-    [ObservableProperty] private CalcJob? _stepCalc;
-    [ObservableProperty] private bool _calcTrayOpen;
-    [ObservableProperty] private double _pillProgress;
 
     private DispatcherTimer _calcTimer;
 
     private CalcJob? _justFinished;
     private int _finishedShow;
 
-    [ObservableProperty] private MetalResult? _metalSim;
-    [ObservableProperty] private bool _isPouring;
-    [ObservableProperty] private bool _metalOk;
 
     [ObservableProperty] private Step _currentStep;
-    [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private double _busyProgress;
-    [ObservableProperty] private bool _isPlacing;
-    [ObservableProperty] private bool _xRay;
-    [ObservableProperty] private bool _toastDone;
-    [ObservableProperty] private bool _hasModel;
-    [ObservableProperty] private bool _isActiveTab;
 
     private bool _bulk;
     private Action? _toastAction;
     private PartUndo? _partUndo;
     private List<double>? _cutVolumes;
 
-    [ObservableProperty] private CutPlane? _selectedCut;
-    [ObservableProperty] private List<List<Mesh>>? _cutPreview;
 
     private (string, List<List<Mesh>>, List<double>)? _appliedCut;
     private double _cutTilt;
     private double _cutPivot;
     private bool _tilting;
 
-    [ObservableProperty] private BuildResult? _result;
-    [ObservableProperty] private bool _simulateStones;
 
     private double _gemHue;
     private bool _fromSliders;
 
-    private static readonly ConcurrentDictionary<Type, PropertyInfo[]> _settable;
 
-    [ObservableProperty] private bool _holeMode;
-    [ObservableProperty] private DrillHole? _selectedHole;
-    [ObservableProperty] private bool _hollowStale;
 
     private int _hollowSchedule;
     private bool _hollowPending;
     private Task<bool>? _hollowTask;
 
-    [ObservableProperty] private Guid? _selectedInsertId;
-    [ObservableProperty] private InsertTool? _insertTool;
-    [ObservableProperty] private bool _magnetActive;
 
     private InsertedPiece? _live;
     private InsertedPiece? _gestureFrom;
@@ -126,27 +100,17 @@ public partial class MainViewModel : ObservableObject
     private double _ringTotal;
     private DispatcherTimer? _wheelTimer;
 
-    private bool _warming;
     private bool _fusing;
     private bool _fuseWanted;
 
-    private static readonly Vec3[] RingAxes;
 
     private ProjectState? _exportedState;
 
-    [ObservableProperty] private bool _spin;
-    [ObservableProperty] private bool _canVentPockets;
-    [ObservableProperty] private PlasterResult? _simulation;
-    [ObservableProperty] private bool _simOk;
-    [ObservableProperty] private bool _isAnimating;
 
     private double _sprueTilt;
     private double _sprueAzimuth;
     private bool _aiming;
 
-    [ObservableProperty] private bool _paveMode;
-    [ObservableProperty] private StoneSeat? _selectedStone;
-    [ObservableProperty] private PaveZone? _selectedPave;
 
     private int _paveVersion;
     private PaveLayout? _paveLayout;
@@ -156,43 +120,25 @@ public partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _busyCts;
     private DispatcherTimer? _busyTimer;
 
-    [ObservableProperty] private bool _busyCancelling;
-    [ObservableProperty] private bool _hasBackground;
 
     private int _backgroundShow;
     private int _probeToken;
     private (Mesh, Mesh)? _warmFor;
 
-    /// <summary>
-    /// Weak tables keyed by Mesh instance: an entry does not keep its mesh alive and goes away once
-    /// the mesh is collected. Lookups use reference identity, so an equal but distinct mesh gets
-    /// its own entry.
-    /// </summary>
-    private static readonly ConditionalWeakTable<Mesh, ModelStats> _stats;
-    /// <summary>
-    /// Holds the in-flight task for a mesh, so callers asking for the same mesh can share it.
-    /// </summary>
-    private static readonly ConditionalWeakTable<Mesh, Task<ModelStats>> _statsRunning;
-    private static readonly ConditionalWeakTable<Mesh, StrongBox<double>> _pieceVolumes;
 
-    [ObservableProperty] private double _journeyProgress;
 
     private bool _simStale;
     private bool _metalStale;
     private bool _resultStale;
 
-    [ObservableProperty] private bool _helpOpen;
 
-    private static readonly string[] TileNames;
 
     private bool _uiQueued;
     private bool _uiRefreshing;
 
-    [ObservableProperty] private PlacedFeature? _carried;
 
     private object[]? _carryFrom;
 
-    [ObservableProperty] private VentPatch? _selectedVent;
 
     private int _ventVersion;
 
@@ -210,10 +156,6 @@ public partial class MainViewModel : ObservableObject
     private System.Collections.Generic.List<JalneLor.Core.Casting.LidCut> _lidCuts = new();
     private (JalneLor.Core.Casting.SurfaceProbe p, int n, double dist) _lidKey = default;
 
-    [ObservableProperty] private bool _sectionOn;
-    [ObservableProperty] private double _sectionOffset;
-    [ObservableProperty] private bool _sectionFlip;
-    [ObservableProperty] private bool _finalOn;
 
     private int _modelVersion;
     private int _previewRequest;

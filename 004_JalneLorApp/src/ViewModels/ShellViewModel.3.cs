@@ -37,7 +37,6 @@ public partial class ShellViewModel : ObservableObject
 
     string _uiLanguage = Loc.Lang;
 
-    [ObservableProperty] string _projectStatus = "";
 
     public bool CanClose => Documents.Count > 1;
 
@@ -87,8 +86,6 @@ public partial class ShellViewModel : ObservableObject
 
     // ---------------------------------------------------------------- projects manager
     public ObservableCollection<ProjectItem> Projects { get; } = new();
-    [ObservableProperty] string _projectsTitle = "";
-    [ObservableProperty] string _projectsSubtitle = "";
     [ObservableProperty] string _projectsCloseText = Loc.T("Fermer");
     HashSet<string> _newlyRecovered = new(StringComparer.OrdinalIgnoreCase);
     Task _autosaveTask = Task.CompletedTask;
@@ -102,10 +99,6 @@ public partial class ShellViewModel : ObservableObject
 
     // ------------------------------------------------------------- cloud storage
     [ObservableProperty] string _cloudMessage = "";
-    [ObservableProperty] string _cloudUsageText = "";
-    [ObservableProperty] string _cloudCountsText = "";
-    [ObservableProperty] string _cloudPlanText = "";
-    [ObservableProperty] string _cloudOffersHint = "";
     public ObservableCollection<CloudRow> CloudFiles { get; } = new();
     public ObservableCollection<OfferLine> CloudOffers { get; } = new();
 
@@ -278,7 +271,7 @@ public partial class ShellViewModel : ObservableObject
             if (!cap.Allowed)
             {
                 CloudOpen = false;
-                await UpsellAsync(cap with { Reason = Loc.T("Nombre de projets ouverts en même temps atteint pour votre pack. Fermez un onglet ou passez au pack Full.") }, Loc.T("Limite de votre pack"));
+                await Gate(cap with { Reason = Loc.T("Nombre de projets ouverts en même temps atteint pour votre pack. Fermez un onglet ou passez au pack Full.") }, Loc.T("Limite de votre pack"));
                 return;
             }
         }

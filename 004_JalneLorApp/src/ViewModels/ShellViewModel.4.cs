@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using JalneLor.App.Edition;
 using JalneLor.App.Licensing;
 using JalneLor.Core.Casting;
 using JalneLor.Core.I18n;
@@ -19,7 +18,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using WpfSize = System.Windows.Size;
 using WpfSize3D = System.Windows.Media.Media3D.Size3D;
-using CoreSize3D = JalneLor.Core.Model.Size3D;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace JalneLor.App.ViewModels;
@@ -55,7 +53,7 @@ public partial class ShellViewModel : ObservableObject
         var cap = License.Cap("project.max", Documents.Count(x => x.HasModel));
         if (!cap.Allowed)
         {
-            await UpsellAsync(cap with { Reason = Loc.T("Nombre de projets ouverts en même temps atteint pour votre pack. Fermez un onglet ou passez au pack Full.") }, Loc.T("Limite de votre pack"));
+            await Gate(cap with { Reason = Loc.T("Nombre de projets ouverts en même temps atteint pour votre pack. Fermez un onglet ou passez au pack Full.") }, Loc.T("Limite de votre pack"));
             return;
         }
         if (!Active.CanImportStl()) { return; }

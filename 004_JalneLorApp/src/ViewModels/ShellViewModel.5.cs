@@ -6,7 +6,6 @@ using JalneLor.App.Licensing;
 using JalneLor.Core;
 using JalneLor.Core.Casting;
 using JalneLor.Core.I18n;
-using JalneLor.Core.View;
 using JalneLor.Licensing.Client;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -6,12 +6,6 @@ namespace JalneLor.App.ViewModels
 {
     public partial class ShellViewModel : ObservableObject
     {
-        /// <summary>
-        /// PidStore.Absent is read once, when the view model is built: with no stored identifier
-        /// this notice is the initial account message, otherwise it starts empty.
-        /// </summary>
-        [ObservableProperty]
-        private string accountMessage = PidStore.Absent ? "Aucun identifiant JalneLor." : "";
 
         [ObservableProperty]
         private bool accountMessageIsError;
@@ -31,19 +25,10 @@ namespace JalneLor.App.ViewModels
         [ObservableProperty]
         private string? lifetimeText;
 
-        /// <summary>
-        /// Uses the same check as the account message: with an identifier present the hint starts
-        /// as "refreshing", and without one it starts empty.
-        /// </summary>
-        [ObservableProperty]
-        private string offersHint =
-            PidStore.Absent ? string.Empty : "Actualisation des extras en cours…";
 
         [ObservableProperty]
         private bool showPaymentChoice;
 
-        [ObservableProperty]
-        private string paymentMethod;
 
         [ObservableProperty]
         private bool cloudOpen;
@@ -59,8 +44,6 @@ namespace JalneLor.App.ViewModels
         [ObservableProperty]
         private bool cloudLoading;
 
-        [ObservableProperty]
-        private string cloudMessage = string.Empty;
 
         [ObservableProperty]
         private bool cloudMessageIsError;
@@ -105,10 +88,6 @@ namespace JalneLor.App.ViewModels
         [ObservableProperty]
         private string? cloudAccountText = "Auto-sauvegarde inactive.";
 
-        // --- Projet courant ---
-
-        [ObservableProperty]
-        private MainViewModel active = null!;
 
         [ObservableProperty]
         private string? projectPath = string.Empty;

@@ -5,16 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalneLor.App.Localization;
-using JalneLor.App.Services;
-using JalneLor.Core.Stl;
 using JalneLor.Licensing.Client;
 using JalneLor.Licensing.Core;
-using HelixToolkit.Wpf;
-using static JalneLor.App.Services.Dialogs;
 using Microsoft.Win32;
 
-using DevicePurpose = JalneLor.Licensing.Core.DevicePurpose;
 
 namespace JalneLor.App.ViewModels;
 
@@ -29,8 +23,6 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool _projectsEmpty;
 
-    [ObservableProperty]
-    private string _projectsCloseText = S.Get("projects_open");
 
     [ObservableProperty]
     private DialogModel? _dialog;
@@ -67,9 +59,6 @@ public partial class ShellViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(UpdateStateText))]
     private bool _installAtExit;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(UpdateStateText))]
-    private string _updateLastResult;
 
     /// <summary>
     /// Runs only when Active actually changes, so old and new are different tabs; clearing the old

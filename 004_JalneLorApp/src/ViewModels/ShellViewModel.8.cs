@@ -1,7 +1,5 @@
-using JalneLor.App.Resources;
 using JalneLor.Core.Casting;
 using JalneLor.Core.I18n;
-using JalneLor.Core.Updates;
 using JalneLor.Licensing.Client;
 using JalneLor.Licensing.Core;
 using CommunityToolkit.Mvvm.ComponentModel;

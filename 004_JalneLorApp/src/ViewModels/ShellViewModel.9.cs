@@ -23,7 +23,7 @@ public sealed class ProjectItem
 partial class ShellViewModel
 {
     /// <summary>Le titre et le texte peuvent changer selon la licence (Pro/Full).</summary>
-    private async Task Gate(Licensing.Client.Decision d, string? title = null)
+    internal async Task Gate(JalneLor.Licensing.Client.Decision d, string? title = null)
     {
         // Message adapté à la cause du refus : pas connecté → « connectez-vous » (comme les
         // imports STL), sinon action absente du pack Full → son libellé (« Fonction du pack
@@ -31,7 +31,7 @@ partial class ShellViewModel
         title ??= d.UpsellPlan == "full"
             ? Loc.T("Fonction du pack Full")
             : Loc.T("Action impossible");
-        var info = License.Client?.State == Licensing.Core.LicenseState.NotAuthenticated
+        var info = License.Client?.State == JalneLor.Licensing.Core.LicenseState.NotActivated
             ? Loc.T("Connectez-vous (compte gratuit ou Full) pour utiliser les imports et exports.")
             : "";
         var r = await Ask(title, d.Reason, info,
@@ -43,8 +43,8 @@ partial class ShellViewModel
 /// <summary>Une ligne du dialogue : un fichier du cloud, formaté en liste.</summary>
 public sealed class CloudRow
 {
-    public CloudRow(Licensing.Core.CloudFileInfo file) => File = file;
-    public Licensing.Core.CloudFileInfo File { get; }
+    public CloudRow(JalneLor.Licensing.Core.CloudFileInfo file) => File = file;
+    public JalneLor.Licensing.Core.CloudFileInfo File { get; }
     public string Name => File.Name;
     public bool IsProject => File.Kind == "project";
     /// <summary>Type affiché en regard du nom ("STL" ou "Projet").</summary>

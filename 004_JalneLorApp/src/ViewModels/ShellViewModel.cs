@@ -19,13 +19,6 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty] private bool accountOpen;
     [ObservableProperty] private bool accountBusy;
     [ObservableProperty] private bool registerMode;
-    [ObservableProperty] private bool accountMessageIsError;
-    [ObservableProperty] private string? accountExtrasNote;
-    [ObservableProperty] private string? billingText;
-    [ObservableProperty] private bool canManageBilling;
-    [ObservableProperty] private bool canSubscribe;
-    [ObservableProperty] private string? lifetimeText;
-    [ObservableProperty] private bool showPaymentChoice;
     private IReadOnlyList<string> _paymentMethods = [];
     private string? _subscriptionProvider;
     private CancellationTokenSource? _upgradeWatch;
@@ -266,81 +259,49 @@ public partial class ShellViewModel : ObservableObject
 
     #region Cloud
 
-    [ObservableProperty] private bool cloudOpen;
-    /// <summary>
-    /// CloudCanSend depends on this and on cloudCanUpload, so a change to either re-evaluates it.
-    /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CloudCanSend))] private bool cloudBusy;
-    [ObservableProperty] private bool cloudLoading;
-    [ObservableProperty] private bool cloudMessageIsError;
-    [ObservableProperty] private double cloudUsage;
-    [ObservableProperty] private bool cloudUsageHigh;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CloudCanSend))] private bool cloudCanUpload;
-    [ObservableProperty] private bool cloudAvailable;
-    [ObservableProperty] private bool cloudEmpty;
-    [ObservableProperty] private bool cloudCanManage;
-    [ObservableProperty] private string? cloudTransferText;
-    [ObservableProperty] private double cloudTransfer;
-    private CloudSummary? cloud;               // dernière réponse du catalogue
-    [ObservableProperty] private string? cloudAccountText;
-    private CancellationTokenSource? cloudTransferCts;
-    private CancellationTokenSource? cloudWatch;
+    private CloudSummary? _cloud;               // dernière réponse du catalogue
+    private CancellationTokenSource? _cloudTransferCts;
+    private CancellationTokenSource? _cloudWatch;
 
     #endregion
 
     #region Projets : session, onglets, dossier
 
-    [ObservableProperty] private MainViewModel? active;
-    private bool restartNow;
+    private bool _restartNow;
 
     private const string AppFileName = "SolbeZa";
     private const string MarkerName = "en-cours.txt";
     private static string? _documentsFolder;
-    private static readonly string SessionFolder;
+    private static readonly string SessionFolder = Path.Combine(SessionsFolder, "session-" + Environment.ProcessId);
 
-    [ObservableProperty] private string? projectPath;
-    [ObservableProperty] private bool hasUnsavedChanges;    // modifié depuis le dernier enregistrement/ouverture
 
-    private List<(MainViewModel Vm, (object Tool, object Work, bool Modified) RestoreArg)> savedMark;
+    private List<(MainViewModel Vm, (object Tool, object Work, bool Modified) RestoreArg)> _savedMark;
 
-    private string? recoveredSource;
-    private bool saving;
-    private bool thumbnailBroken;
+    private string? _recoveredSource;
+    private bool _saving;
+    private bool _thumbnailBroken;
 
-    [ObservableProperty] private bool projectsOpen;
-    [ObservableProperty] private bool projectsLoading;
-    [ObservableProperty] private bool projectsEmpty;
 
-    [ObservableProperty] private DialogModel? dialog;
 
-    private DispatcherTimer? autosaveTimer;
-    private bool autosaveAgain;     // une modif est survenue pendant une sauvegarde
-    private bool sessionEnded;
-    private byte[]? recoveryThumb;
+    private DispatcherTimer? _autosaveTimer;
+    private bool _autosaveAgain;     // une modif est survenue pendant une sauvegarde
+    private bool _sessionEnded;
+    private byte[]? _recoveryThumb;
 
     /// <summary>Délai de première vérification (laisse le démarrage tranquille).</summary>
-    private static readonly TimeSpan FirstCheckDelay;
+    private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromMinutes(1);
     /// <summary>Vérification périodique (application ouverte longtemps).</summary>
-    private static readonly TimeSpan CheckInterval;
-    private static readonly TimeSpan RemindLaterDelay;
+    private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
+    private static readonly TimeSpan RemindLaterDelay = TimeSpan.FromDays(3);
 
     #endregion
 
     #region Mise à jour
 
-    /// <summary>
-    /// Every listed property is derived from this offer and is refreshed whenever it changes.
-    /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(UpdateTitle), nameof(UpdateIsMandatory), nameof(UpdateMandatoryText), nameof(UpdateSummary), nameof(UpdateSizeText), nameof(UpdateBadge), nameof(HasUpdate), nameof(UpdateStateText))]
-    private UpdateOffer? updateAvailable;
-    [ObservableProperty] private bool updateOpen;
-    [ObservableProperty] private bool updateShowNotes;
-    [ObservableProperty] private bool updateChecking;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(UpdateBadge), nameof(UpdateStateText))] private bool installAtExit;
 
-    private bool installNow;
-    private DispatcherTimer? updateTimer;
-    private bool updatesStarted;
+    private bool _installNow;
+    private DispatcherTimer? _updateTimer;
+    private bool _updatesStarted;
 
     #endregion
 }
