@@ -665,7 +665,7 @@ public partial class MainWindow : Window
     private bool InsertMouseDown(Point pt, MouseButtonEventArgs e)
     {
         // Insertions are handled only on the Model step and never while placing a feature.
-        if (_vm.CurrentStep != WorkflowStep.Model || _vm.IsPlacing) return false;
+        if (_vm.CurrentStep != Step.Modele || _vm.IsPlacing) return false;
 
         // Carry: a click drops the carried piece where it is
         if (_vm.InsertTool == InsertTool.Carry) { _vm.DropCarried(); e.Handled = true; return true; }
@@ -674,7 +674,7 @@ public partial class MainWindow : Window
 
         // Rotation: grab a ring instead of the piece
         if (_vm.InsertTool == InsertTool.Rotate && _scene.HitRing(pt) is int axis
-            && _vm.BeginRing(axis, ray.Origin, ray.Direction))
+            && _vm.BeginRing(axis, ray.Origin, ray.Dir))
         {
             _ringDrag = axis;
             View.CaptureMouse();
@@ -688,7 +688,7 @@ public partial class MainWindow : Window
         if (_scene.InsertCenter(id) is not Core.Geometry.Vec3 center) return false;
         if (_scene.PointFacingCamera(pt, center) is not Core.Geometry.Vec3 facing) return false;
         // The Shift state is read at the press and passed along with it.
-        _vm.BeginInsertDrag(id, facing, ray.Origin, ray.Direction, Shift);
+        _vm.BeginInsertDrag(id, facing, ray.Origin, ray.Dir, Shift);
         _insertDrag = id;
         _insertPlane = center;
         _insertMoved = false;
@@ -705,7 +705,7 @@ public partial class MainWindow : Window
         {
             if (e.LeftButton != MouseButtonState.Pressed) { EndInsertMouse(); return true; }
             if (_scene.Ray(pt) is { } rray)
-                _vm.DragRing(rray.Origin, rray.Direction, Shift);
+                _vm.DragRing(rray.Origin, rray.Dir, Shift);
             e.Handled = true;
             return true;
         }
@@ -719,11 +719,11 @@ public partial class MainWindow : Window
             {
                 // Free in the air: along the vertical plane of the piece
                 if (_scene.PointFacingCamera(pt, _insertPlane) is Core.Geometry.Vec3 facing)
-                    _vm.DragInsertFree(facing, snap: !Shift);
+                    _vm.DragInsertFree(facing, magnet: !Shift);
             }
             else if (_scene.Ray(pt) is { } iray)
                 // Otherwise it slides along the surface under the cursor
-                _vm.DragInsertOnSurface(iray.Origin, iray.Direction);
+                _vm.DragInsertOnSurface(iray.Origin, iray.Dir);
             return true;
         }
 
@@ -734,7 +734,7 @@ public partial class MainWindow : Window
         {
             if (_scene.Ray(pt) is { } ray2 && _vm.LiveInsert is { } live
                 && _scene.PointFacingCamera(pt, live.Center) is Core.Geometry.Vec3 planeAt)
-                _vm.CarryTo(ray2.Origin, ray2.Direction, planeAt);
+                _vm.CarryTo(ray2.Origin, ray2.Dir, planeAt);
             // In Carry mode hovering is always consumed, so the placement marker and feature
             // carrying below never run.
             return true;
@@ -777,7 +777,7 @@ public partial class MainWindow : Window
     {
         _rightArmed = false;
         _rightInsert = null;
-        if (_vm.IsBusy || _vm.CurrentStep != WorkflowStep.Model) return;
+        if (_vm.IsBusy || _vm.CurrentStep != Step.Modele) return;
         _rightDown = e.GetPosition(View.Viewport);
         // In Carry mode a right press stops the tool and never arms a menu.
         if (_vm.InsertTool == InsertTool.Carry) { _vm.EscapeInsert(); e.Handled = true; return; }   // stop already at the press
@@ -817,7 +817,7 @@ public partial class MainWindow : Window
     /// and its tools.</summary>
     private void ShowInsertMenu(Guid id)
     {
-        if (_vm.IsBusy || _vm.CurrentStep != WorkflowStep.Model) return;
+        if (_vm.IsBusy || _vm.CurrentStep != Step.Modele) return;
         _vm.SelectInsert(id);
         if (_vm.SelectedInsert is not { } p) return;
 
@@ -883,7 +883,7 @@ public partial class MainWindow : Window
     {
         // Ctrl or size mode only resizes when a piece is selected on the Model step; otherwise the
         // wheel zooms.
-        if (!_vm.IsBusy && _vm.CurrentStep == WorkflowStep.Model && _vm.SelectedInsert != null
+        if (!_vm.IsBusy && _vm.CurrentStep == Step.Modele && _vm.SelectedInsert != null
             && (_vm.InsertTool == InsertTool.Scale
                 || Keyboard.Modifiers.HasFlag(ModifierKeys.Control)))
         {
@@ -1149,7 +1149,7 @@ public partial class MainWindow : Window
         int version = ++_studioVersion;
         try
         {
-            var shot = Scene.ThumbnailShot.Capture(View);
+            var shot = Scene.ThumbnailShot.Capture(View, View.Background);
             if (shot == null) return;
             var (center, axis) = _scene.TurnAxis();
             var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(View);
@@ -1285,7 +1285,7 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        if (e.Key == Key.Delete && !typing && _vm.CurrentStep == WorkflowStep.Model && _vm.SelectedInsert != null)
+        if (e.Key == Key.Delete && !typing && _vm.CurrentStep == Step.Modele && _vm.SelectedInsert != null)
         {
             _vm.DeleteInsertCommand.Execute(null);
             e.Handled = true;

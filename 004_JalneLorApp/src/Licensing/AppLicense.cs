@@ -181,7 +181,7 @@ public sealed class AppLicense
         var all = Client.CurrentToken;
         // Token rights count only while Valid or NetworkUnavailable; any other state, or a missing
         // feature, falls back to the free pack.
-        return Client.State is LicenseState.Valid or LicenseState.NetworkUnavailable
+        return Client.State is LicenseState.Active or LicenseState.OfflineGrace
             && all is not null
             && all.Entitlements.TryGetValue(feature, out var grant)
                 ? grant
@@ -192,7 +192,7 @@ public sealed class AppLicense
     /// An unenforced app counts as full.
     /// </summary>
     public bool IsFull => Client is null || Client.PlanCode == "full"
-        && Client.State is LicenseState.Valid or LicenseState.NetworkUnavailable;
+        && Client.State is LicenseState.Active or LicenseState.OfflineGrace;
     public string? AccountEmail
     {
         get => _store?.Load("accountEmail");
@@ -222,13 +222,13 @@ public sealed class AppLicense
 
     public static string Describe(LicenseState s) => s switch
     {
-        LicenseState.Valid => Loc.T("Licence vérifiée."),
-        LicenseState.NetworkUnavailable => Loc.T("Serveur de licences injoignable : vos droits restent valables pendant la période hors-ligne."),
-        LicenseState.OfflineLimitExceeded => Loc.T("Hors-ligne depuis trop longtemps : reconnectez-vous pour retrouver vos droits."),
+        LicenseState.Active => Loc.T("Licence vérifiée."),
+        LicenseState.OfflineGrace => Loc.T("Serveur de licences injoignable : vos droits restent valables pendant la période hors-ligne."),
+        LicenseState.OfflineExpired => Loc.T("Hors-ligne depuis trop longtemps : reconnectez-vous pour retrouver vos droits."),
         LicenseState.Expired => Loc.T("Abonnement expiré."),
         LicenseState.Revoked => Loc.T("Licence révoquée. Contactez le support."),
         LicenseState.Suspended => Loc.T("Licence suspendue (paiement à régulariser)."),
-        LicenseState.DeactivatedByUser => Loc.T("Licence non vérifiable sur cet ordinateur : reconnectez-vous."),
+        LicenseState.Tampered => Loc.T("Licence non vérifiable sur cet ordinateur : reconnectez-vous."),
         _ => Loc.T("Aucun compte connecté sur cet ordinateur.")
     };
 

@@ -39,7 +39,7 @@ public sealed class AppUpdates
     public void ReportHealthy() => Host?.ReportHealthy(CurrentVersion);
 
     public Task<UpdateCheckResult> CheckAsync() => _client?.CheckAsync(CurrentVersion)
-        ?? Task.FromResult(new UpdateCheckResult(UpdateStatus.NotConfigured, Message: ClientText.T("Mises à jour automatiques non configurées dans cette version.")));
+        ?? Task.FromResult(new UpdateCheckResult(UpdateStatus.NotConfigured, Message: JalneLor.Core.I18n.Loc.T("Mises à jour automatiques non configurées dans cette version.")));
 
     public Task<List<UpdateNote>> NotesAsync() => _client?.NotesAsync() ?? Task.FromResult(new List<UpdateNote>());
 

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using JalneLor.Core;
 using JalneLor.Core.Geometry;
+using JalneLor.Core.I18n;
 using System.Windows.Media.Media3D;
 
 namespace JalneLor.App.Scene;

@@ -742,7 +742,7 @@ namespace JalneLor.App.Scene
         public void ZoomExtents()
         {
             var b = _vm.Project.Source.GetBounds();
-            if (_vm.CurrentStep == Step.Assemblage)
+            if (_vm.CurrentStep == Step.Modele)
                 foreach (var ins in _vm.Inserts) b.Include(_vm.Displayed(ins).WorldBounds);
             // Nothing to frame without bounds. Inserted pieces widen the frame only on the
             // assembly step.
@@ -1088,7 +1088,7 @@ namespace JalneLor.App.Scene
             if (prongs.TriangleCount > 0)
                 g.Children.Add(new GeometryModel3D(Display.Smooth(prongs, 50), ProngMaterial));
             if (selected)
-                g.Children.Add(new GeometryModel3D(Display.Flat(Display.Ring(f, s.Diameter / 2 + 0.25, 0.06, segments: 48, offset: 0.05)), Display.Matte(Selected)));
+                g.Children.Add(new GeometryModel3D(Display.Flat(Display.Ring(f, s.Diameter / 2 + 0.25, 0.06, seg: 48, lift: 0.05)), Display.Matte(Selected)));
         }
 
         void BuildPave(PaveZone z, Model3DGroup g, bool selected)
@@ -1149,7 +1149,7 @@ namespace JalneLor.App.Scene
                 g.Children.Add(new GeometryModel3D(peg, punched) { BackMaterial = _vm.XRay ? punched : null });
             }
             g.Children.Add(new GeometryModel3D(Display.Flat(
-                Display.Ring(f, r + 0.12, selected ? 0.12 : 0.07, segments: 48, offset: 0.04)),
+                Display.Ring(f, r + 0.12, selected ? 0.12 : 0.07, seg: 48, lift: 0.04)),
                 Display.Matte(selected ? Selected : HoleRing)));
         }
 
@@ -1462,8 +1462,8 @@ namespace JalneLor.App.Scene
             {
                 var r = await Work.Run(() => (Smoothed(sim.MetalAt(level)),
                     Smoothed(sim.ZoneMesh(FeedIssue.Shrinkage, level)),
-                    Smoothed(sim.ZoneMesh(FeedIssue.Porosity, level)),
-                    Smoothed(sim.ZoneMesh(FeedIssue.Limit, level))));
+                    Smoothed(sim.ZoneMesh(FeedIssue.Misrun, level)),
+                    Smoothed(sim.ZoneMesh(FeedIssue.Unfed, level))));
                 (metal, shrink, porosity, limits) = r;
             }
             catch (Exception e) { App.Log(e); return; }
@@ -1496,7 +1496,7 @@ namespace JalneLor.App.Scene
                 case Step.Tiges: r = _vm.BranchMode ? _vm.EditedBranch.Diameter * _vm.EditedBranch.Flare / 2 : _vm.NewSprue.Diameter / 2; break;
                 default: r = 0.6; break;
             }
-            var ring = Display.Ring(new Frame(p.Value, n), r, Math.Max(0.05, r * 0.08), segments: 48, offset: 0.06);
+            var ring = Display.Ring(new Frame(p.Value, n), r, Math.Max(0.05, r * 0.08), seg: 48, lift: 0.06);
             _cursorLayer.Children.Add(new ModelVisual3D { Content = new GeometryModel3D(Display.Flat(ring), Display.Matte(Color.FromRgb(233, 196, 106))) });
         }
 
@@ -1585,7 +1585,7 @@ namespace JalneLor.App.Scene
         // -------- inserted extra bodies ------------------------------------
 
         bool ShowingInserts => _vm.Project.Receiver != null
-            && (_vm.CurrentStep == Step.Assemblage || _vm.Project.ComposedStale) && !ShowingSection
+            && (_vm.CurrentStep == Step.Modele || _vm.Project.ComposedStale) && !ShowingSection
             && !ShowingFinal && !ShowingResult;
         Mesh WorkModel => ShowingInserts ? _vm.Project.Receiver : _vm.Project.Source;
         static Material MakePickMaterial()
@@ -1742,7 +1742,7 @@ namespace JalneLor.App.Scene
                 // The contact point, with a circle around it.
                 double rContact = Magnet.ContactRadius(shown) * 1.6;
                 var hole = Display.Ring(new Frame(shown.Anchor, shown.AnchorNormal), rContact,
-                    Math.Max(0.04, rContact * 0.1), segments: 48, offset: 0.04);
+                    Math.Max(0.04, rContact * 0.1), seg: 48, lift: 0.04);
                 _contactVisual.Content = new GeometryModel3D(Display.Flat(hole), ContactMat);
                 _ringLayer.Children.Add(_contactVisual);
             }

@@ -140,7 +140,7 @@ public partial class MainViewModel
     public string TileSetting => EditedStone.Style switch
     {
         SettingStyle.Grains => Loc.T("Grains × {0}", EditedStone.ProngCount),
-        SettingStyle.NoSetting => Loc.T("Sans griffe"),
+        SettingStyle.SansGriffe => Loc.T("Sans griffe"),
         _ => Loc.T("Griffes × {0}", EditedStone.ProngCount),
     };
     public string TileSeat => Loc.T("Jour {0} × pierre", Fr.N(EditedStone.HoleRatio, 2));
@@ -368,7 +368,7 @@ public partial class MainViewModel
     private static string StyleName(SettingStyle s) => s switch
     {
         SettingStyle.Grains => Loc.T("grains"),
-        SettingStyle.NoSetting => Loc.T("sans griffe"),
+        SettingStyle.SansGriffe => Loc.T("sans griffe"),
         _ => Loc.T("griffes")
     };
 

@@ -22,13 +22,13 @@ public partial class MainViewModel : ObservableObject
     {
         // Every HiddenSide value the project can hold must be listed in HiddenSides, otherwise
         // First throws.
-        get => HiddenSides.First(h => h.Value == Project.HiddenSide).Label;
+        get => HiddenSides.First(h => h.Side == Project.HiddenSide).Label;
         set
         {
             var h = HiddenSides.FirstOrDefault(h => h.Label == value);
             // An unknown label yields the default element, whose Label is null, so the side falls
             // back to AtRest.
-            Project.HiddenSide = h.Label == null ? Core.Casting.HiddenSide.AtRest : h.Value;
+            Project.HiddenSide = h.Label == null ? Core.Casting.HiddenSide.Dessous : h.Side;
             OnPropertyChanged();
             ScheduleCommit();
         }
@@ -169,17 +169,7 @@ public partial class MainViewModel : ObservableObject
             ShowToast(Loc.T("Évidez d'abord la pièce (étape 2) : les nids d'abeille ouvrent la cavité au plâtre."));
             return;
         }
-        var found = await RunCalc("vents", Loc.T("Recherche des emplacements"), Step.Nids, async () =>
-        {
-            // Snapshots immuables capturés sur le thread UI : le travail en
-            // tâche de fond ne lit aucun objet modèle ni les couches.
-            var project = Project!;
-            var probe = Probe!;
-            double wall = project.Hollow.WallThickness;
-            var holes = project.HollowData!.CloneHoleLayers();
-            var existing = project.Vents.ToList();
-            return prog => VentSuggestor.ForCavities(probe, wall, holes, existing, prog);
-        }, log: true);
+        var found = await RunCalcAsync("vents", Loc.T("Recherche des emplacements"), Step.Nids, PrepareVentProposalAsync);
         if (found == null) return;
         NameAction(Loc.T("Nids d'abeille proposés"));
         // Le remplacement ne touche que les nids au nom automatique : ceux

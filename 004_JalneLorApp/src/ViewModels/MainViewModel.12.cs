@@ -31,7 +31,7 @@ public partial class MainViewModel : ObservableObject
 
         // The split works on a snapshot taken here. A null result leaves the project untouched.
         var snap = Project.Snapshot();
-        var sw = await RunBusy(Loc.T("Séparation du couvercle"), p => LidOps.SplitByLid(snap, p));
+        var sw = await RunBusyAsync(Loc.T("Séparation du couvercle"), p => Builder.SeparateLid(snap, v, p));
         if (sw is null) return;
 
         if (sw.Value.Item2.Count == 0 || sw.Value.Item1.Count == 0)
@@ -52,17 +52,17 @@ public partial class MainViewModel : ObservableObject
 
         // Ce qu'il advient de ce qu'il contient : les greffes qui le traversent et les branches qui y aboutissent
         // partent avec lui dans son onglet ; les nids mis de côté et ce qui traverse le plan quittent la pièce
-        Mesh tool = cut.Tool(cut.Depth + project.Source.GetBounds().Size.Length + 2);
+        var tool = cut.Tool(cut.Depth + project.Source.GetBounds().Size.Length + 2);
         // These features leave the part but are not added to the lid tab. Only the moved list
         // below is carried over.
         var lifted = project.Vents.Where(x => x.LidElsewhere).Cast<PlacedFeature>()
-            .Concat(project.Stones.Where(f => LidOps.CrossesLid(f, cut.Plane)))
-            .Concat(project.Paves.Where(f => LidOps.CrossesLid(f, cut.Plane)))
-            .Concat(project.Holes.Where(f => LidOps.CrossesLid(f, cut.Plane)))
+            .Concat(project.Stones.Where(f => IsInsideTool(tool, f)))
+            .Concat(project.Paves.Where(f => IsInsideTool(tool, f)))
+            .Concat(project.Holes.Where(f => IsInsideTool(tool, f)))
             .ToList();
         // Sprues crossing the plane and branches ending on the lid go with the lid into its tab.
-        var moved = project.Sprues.Where(f => LidOps.CrossesLid(f, cut.Plane)).Cast<PlacedFeature>().ToList();
-        moved.AddRange(project.Branches.Where(b => LidOps.EndpointsOnLid(b, cut.Plane)));
+        var moved = project.Sprues.Where(f => IsInsideTool(tool, f)).Cast<PlacedFeature>().ToList();
+        moved.AddRange(project.Branches.Where(b => SprueMoved(moved, b)));
 
         var lidProject = new CastingProject
         {

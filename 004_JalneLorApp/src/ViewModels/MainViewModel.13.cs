@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalneLor.Core.Geometry;
 using JalneLor.Core.Casting;
+using JalneLor.Core.I18n;
 
 namespace JalneLor.App.ViewModels;
 

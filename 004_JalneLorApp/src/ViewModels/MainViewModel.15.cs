@@ -129,13 +129,13 @@ partial void OnCurrentStepChanged(Step oldValue, Step newValue)
     NotifyInsertCommands();
     // Entering Model returns early, so the composed-stale fuse below only runs for the other
     // steps.
-    if (newValue == Step.Model)
+    if (newValue == Step.Modele)
     {
         if (Project.Receiver != null)
             InsertsChanged?.Invoke();
         return;
     }
-    if (oldValue == Step.Model)
+    if (oldValue == Step.Modele)
     {
         // A pending wheel edit is committed only when no gesture start is held; otherwise any live
         // insert or active tool is cancelled.

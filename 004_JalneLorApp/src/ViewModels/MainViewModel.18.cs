@@ -37,7 +37,7 @@ public partial class MainViewModel : ObservableObject
     /// — « Annuler » est pris en compte aussitôt ;
     /// — et surtout, si le calcul est ABANDONNÉ, le modèle garde SON état d'avant :
     ///   rien n'a été écrit à mi-chemin, donc la pièce et l'aperçu restent justes.</summary>
-    private async Task<T?> RunBusyAsync<T>(string text, Func<IProgress<(string, double)>, T> work)
+    internal async Task<T?> RunBusyAsync<T>(string text, Func<IProgress<(string, double)>, T> work)
     {
         // Only one busy job at a time; a second call returns the default value without running its
         // work.

@@ -251,7 +251,7 @@ public partial class MainViewModel : ObservableObject
     private CalcJob? RunningCalc(string key) => RunningCalcs.FirstOrDefault(j => j.Key == key);
 
     public Task<T> RunCalc<T>(string key, string title, Step step, Func<Func<IProgress<(string, double)>, T>> prepare, bool restart = true, Func<bool>? unchanged = null)
-        => RunCalc<T>(key, title, step, () => Task.FromResult(prepare()), restart, unchanged);
+        => RunCalcAsync<T>(key, title, step, () => Task.FromResult<Func<IProgress<(string, double)>, T>?>(prepare()), restart, unchanged)!;
 
     // Attend que le modèle ne bouge plus et que plus aucun geste ne soit en cours.
     private async Task Settle(CancellationToken token)
@@ -470,7 +470,7 @@ public partial class MainViewModel : ObservableObject
             ShowToast(Loc.T("Placez d'abord au moins une tige de coulée (étape 6) : c'est par là que le métal entre."));
             return;
         }
-        var sim = await RunCalc<MetalResult>("coulee", Loc.T("Simulation de la coulée"), Step.Coulee, async () =>
+        var sim = await RunCalcAsync<MetalResult>("coulee", Loc.T("Simulation de la coulée"), Step.Coulee, async () =>
         {
             // Le creux des tiges doit exister dans le volume : on le (re)calcule s'il manque.
             if (!HasModel || Project.Sprues.Count == 0 || !await EnsureHollowAsync())

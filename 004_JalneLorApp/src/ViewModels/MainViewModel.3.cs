@@ -36,7 +36,7 @@ namespace JalneLor.App.ViewModels
             GoldDetail = I18n.Loc.T("{0} · {1} mm³ en {2}, tiges et branches pleines (paroi et intérieur)", string.Join(" · ", parts), Fr.N(s.TotalVolume, 1), SelectedAlloy.Label);
             RefreshInjected();
             // Le verdict en clair.
-            var unfed = s.Zones.Where(z => z.Kind == FeedIssue.UnfedMaterial).ToList();
+            var unfed = s.Zones.Where(z => z.Kind == FeedIssue.Unfed).ToList();
             var shrink = s.Zones.Where(z => z.Kind == FeedIssue.Shrinkage).ToList();
             var misrun = s.Zones.Where(z => z.Kind == FeedIssue.Misrun).ToList();
             // Any zone of any kind makes the piece not OK, including kinds not counted below.
@@ -69,7 +69,7 @@ namespace JalneLor.App.ViewModels
                 MetalAdvices.Add(new MetalAdvice(I18n.Loc.T("Non alimentée (en rouge)"),
                     I18n.Loc.T("Aucune tige ne mène {0} jusque-là : cette partie ne sera pas coulée (souvent une partie séparée par une coupe). ", TheMetal) +
                     I18n.Loc.T("Ajoutez-lui une tige à l'étape 6.\n") +
-                    string.Join("\n", unfed.Select((z, i) => mz(z, i) + ".")),
+                    string.Join("\n", unfed.Select((z, i) => ZoneLine(z, i) + ".")),
                 UnfedColor));
             if (shrink.Count > 0)
             {
@@ -79,7 +79,7 @@ namespace JalneLor.App.ViewModels
                 MetalAdvices.Add(new MetalAdvice(I18n.Loc.T("Retassure possible (en orange)"),
                     I18n.Loc.T("Zone plus épaisse que le passage le plus étroit qui la nourrit (la tige comprise). Ce passage fige avant elle : en refroidissant, la zone se rétracte sans pouvoir être nourrie et se creuse de porosités. Ajoutez une tige ou une branche de liaison qui arrive sur la zone, ou grossissez la tige qui la nourrit (au moins {0} mm).", Fr.N(thick, 1)) +
                     (shrink.Any(z => z.Climb >= 1) ? I18n.Loc.T(" Une zone au-dessus de son passage est encore moins bien nourrie : le métal doit y remonter.") : "") + "\n" +
-                    string.Join("\n", shrink.Select((z, i) => I18n.Loc.T("{0}, épaisseur {1} mm nourrie par un passage de {2} mm{3}.", mz(z, i), Fr.N(z.Thickness, 1), Fr.N(z.Passage, 1), na(z)))),
+                    string.Join("\n", shrink.Select((z, i) => I18n.Loc.T("{0}, épaisseur {1} mm nourrie par un passage de {2} mm{3}.", ZoneLine(z, i), Fr.N(z.Thickness, 1), Fr.N(z.Passage, 1), ClimbNote(z)))),
                 ShrinkColor));
             }
             if (misrun.Count > 0)
@@ -87,7 +87,7 @@ namespace JalneLor.App.ViewModels
                     I18n.Loc.T("Zone fine loin de la tige : depuis le bout de la tige, {0} parcourt plus de {1} fois l'épaisseur du passage (moins de {2} mm), en comptant qu'il descend vite et remonte mal, et risque de figer avant de la remplir. Rapprochez une tige ou ajoutez une branche de liaison vers cette zone, ou épaississez-la.", TheMetal, Fr.N(s.Vacuum ? 40 : 25, 0), Fr.N(0.8, 1)) +
                     (misrun.Any(z => z.Climb >= 1) ? " " + flow : "") +
                     (s.Vacuum ? "" : I18n.Loc.T(" Une coulée sous vide aide le métal à remplir les parties fines.")) + "\n" +
-                    string.Join("\n", misrun.Select((z, i) => I18n.Loc.T("{0}, passage de {1} mm, à {2} mm du bout de la tige{3}.", mz(z, i), Fr.N(z.Passage, 2), Fr.N(z.Distance, 0), na(z)))),
+                    string.Join("\n", misrun.Select((z, i) => I18n.Loc.T("{0}, passage de {1} mm, à {2} mm du bout de la tige{3}.", ZoneLine(z, i), Fr.N(z.Passage, 2), Fr.N(z.Distance, 0), ClimbNote(z)))),
                 MisrunColor));
         }
         /// <summary>Déclenché quand la scène change.</summary>

@@ -124,13 +124,13 @@ public partial class MainViewModel : ObservableObject
     /// <summary>Sides a vent patch can be placed on. "Inside the ring" is the one nothing else can reach: a band on the inner wall.</summary>
     public IReadOnlyList<(HiddenSide Side, string Label)> HiddenSides { get; } =
     [
-        (HiddenSide.Bottom, Loc.T("Dessous")),
-        (HiddenSide.Top, Loc.T("Dessus")),
-        (HiddenSide.Inside, Loc.T("Vers l'intérieur (bague)")),
-        (HiddenSide.Back, Loc.T("Arrière")),
-        (HiddenSide.Front, Loc.T("Avant")),
-        (HiddenSide.Left, Loc.T("Gauche")),
-        (HiddenSide.Right, Loc.T("Droite")),
+        (HiddenSide.Dessous, Loc.T("Dessous")),
+        (HiddenSide.Dessus, Loc.T("Dessus")),
+        (HiddenSide.VersLeCentre, Loc.T("Vers l'intérieur (bague)")),
+        (HiddenSide.Arriere, Loc.T("Arrière")),
+        (HiddenSide.Avant, Loc.T("Avant")),
+        (HiddenSide.Gauche, Loc.T("Gauche")),
+        (HiddenSide.Droite, Loc.T("Droite")),
     ];
     [ObservableProperty] private string _ventPreviewStatus = "";
     [ObservableProperty] private string _sectionAxis = "Y";

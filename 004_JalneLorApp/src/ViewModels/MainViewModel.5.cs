@@ -57,12 +57,12 @@ public partial class MainViewModel
     [RelayCommand]
     private async Task DetectCuts()
     {
-        var found = await RunCalc("cuts", Loc.T("Recherche des parties séparables"), Step.Decoupe, () =>
+        var found = await RunCalc<List<CutPlane>>("cuts", Loc.T("Recherche des parties séparables"), Step.Decoupe, () =>
         {
             if (!HasModel) return null;
             // The project is snapshotted so detection does not see later edits.
             var snap = Project.Snapshot();
-            return p => PartDetector.Detect(snap, 4, p);
+            return (IProgress<(string, double)> p) => PartDetector.Detect(snap, 4, p);
         });
         if (found is null) return;
 
@@ -220,14 +220,14 @@ public partial class MainViewModel
     private async Task PreviewCuts()
     {
         string key = "";
-        var res = await RunCalc("cutpreview", Loc.T("Aperçu des parties"), Step.Decoupe, () =>
+        var res = await RunCalc<(List<List<Mesh>> Parts, List<double> Volumes)>("cutpreview", Loc.T("Aperçu des parties"), Step.Decoupe, () =>
         {
             key = CutKey();
             // Copies are taken so the calculation works on a fixed set of plans and bodies.
             var cuts = Project.Cuts.Where(c => c.Enabled).Select(c => c.Plane).ToList();
             var applied = Project.AppliedPlanes.ToList();
             var bodies = Project.Bodies.ToList();
-            return p =>
+            return (IProgress<(string, double)> p) =>
             {
                 // Chaque corps est découpé par chaque plan.
                 p.Report((Loc.T("Découpe des volumes"), 0.1));
@@ -267,7 +267,7 @@ public partial class MainViewModel
         var features = p.Vents.Cast<PlacedFeature>().Concat(p.Stones).Concat(p.Paves)
             .Concat(p.Holes).Concat(p.Sprues).ToList();
         var positions = features.Select(f => f.Position).ToList();
-        var res = await RunBusy(isolate ? Loc.T("Isolement de la partie") : Loc.T("Retrait de la partie"),
+        var res = await RunBusyAsync(isolate ? Loc.T("Isolement de la partie") : Loc.T("Retrait de la partie"),
             _ => PartSplitter.Remove(parts, row.Index, cuts, positions));
         // Null : la partie n'a pas pu être séparée.
         if (res is null) return;
@@ -276,7 +276,7 @@ public partial class MainViewModel
         // previous piece.
         var undo = new PartUndo(p.Source, p.HollowData,
             [.. p.Cuts], [.. p.AppliedCuts], [.. p.Vents], [.. p.Stones], [.. p.Paves],
-            [.. p.Holes], [.. p.Sprues], [.. p.Branches], row.Name) { Receiver = p.Receiver, Inserts = [.. p.Inserts] };
+            [.. p.Holes], [.. p.Sprues], [.. p.Branches], row.Name, null) { Receiver = p.Receiver, Inserts = [.. p.Inserts] };
 
         // OnRemoved is indexed like positions, so features must keep the order used to build that
         // list.

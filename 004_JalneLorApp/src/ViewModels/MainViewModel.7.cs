@@ -131,13 +131,14 @@ public partial class MainViewModel
         // Compares the model captured when the calculation starts with the current one. RunCalc
         // also receives it, and the result is checked against it again afterwards.
         bool Current() => Equals(source, ModelSource);
-        var ran = await RunCalc("hollow", Loc.T("Évidage"), Step.Evidage, pr =>
+        var ran = await RunCalc<(HollowResult, SurfaceProbe)?>("hollow", Loc.T("Évidage"), Step.Evidage, () =>
         {
             // La résolution et le modèle tels qu'au lancement du calcul.
             voxel = Hollow.VoxelSize;
             source = ModelSource; // le modèle évidé, couvercle compris
-            return WithProbe(Project with { BaseModel = source },
-                Builder.Hollow(CastingProject(source, BufferedCalcProgress("hollow"))));
+            var snap = Project.Snapshot();
+            snap.HollowData = null;
+            return (IProgress<(string, double)> pr) => WithProbe(snap, Builder.EnsureHollow(snap, pr));
         }, true, Current);
         // The result is dropped when the calculation did not finish or the model was replaced
         // while it ran. Nothing below has been touched yet, so the previous state stays as it was.
@@ -214,6 +215,11 @@ public partial class MainViewModel
         return false;
     }
 
+    private ModelSource ModelSource => new(Project.Source);
+
+    /// <summary>La précision choisie règle la taille des voxels de l'évidage.</summary>
+    partial void OnHollowQualityChanged(int value) => Hollow.VoxelSize = value switch { 0 => 0.1, 2 => 0.04, _ => 0.06 };
+
     /// <summary>La cavité avec la sonde de la pièce : HollowData et la sonde ne vont jamais l'un sans l'autre.</summary>
     private static (HollowResult, SurfaceProbe)? WithProbe(CastingProject snap, HollowResult hollow)
         => (hollow, Builder.Probe(snap));
@@ -223,11 +229,11 @@ public partial class MainViewModel
     {
         ModelSource? source = null;
         bool Current() => Equals(source, ModelSource);
-        var ran = await RunCalc("hollow", Loc.T("Mise à jour de l'évidage"), Step.Evidage, pr =>
+        var ran = await RunCalc<(HollowResult, SurfaceProbe)?>("hollow", Loc.T("Mise à jour de l'évidage"), Step.Evidage, () =>
         {
             source = ModelSource;
-            return WithProbe(Project with { BaseModel = source },
-                Builder.Hollow(CastingProject(source, BufferedCalcProgress("hollow"))));
+            var snap = Project.Snapshot();
+            return (IProgress<(string, double)> pr) => WithProbe(snap, Builder.EnsureHollow(snap, pr));
         }, true, Current);
         if (ran is not var (hollow, probe) || !Current())
         {
@@ -573,7 +579,7 @@ public partial class MainViewModel
         // Le modèle au moment de l'import : s'il change pendant la lecture, la pièce n'est pas posée.
         var receiver = Project.BaseModel;
         var empty = false;
-        var piece = await RunBusy(Loc.T("Insertion d'une pièce"), pr =>
+        var piece = await RunBusyAsync(Loc.T("Insertion d'une pièce"), pr =>
         {
             pr.Report((Loc.T("Lecture du fichier"), 0.05));
             // File reading fills the progress range from 5 % to 60 %. For example, half the file
@@ -611,3 +617,6 @@ public partial class MainViewModel
         ShowToast(Loc.T("« {0} » est à côté du modèle. Approchez-la : elle s'y colle comme un aimant. Clic pour la poser, Échap pour la laisser là.", name), 4500, false);
     }
 }
+
+/// <summary>Le modèle qu'un calcul d'évidage a pris : un autre modèle rend son résultat périmé.</summary>
+internal sealed record ModelSource(Mesh Model);

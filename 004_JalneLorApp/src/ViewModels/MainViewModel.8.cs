@@ -108,7 +108,7 @@ public partial class MainViewModel : ObservableObject
         if (facesAway && !placedByHand)
         {
             NameAction(Loc.T("Orientation conseillée de l'arbre"));
-            var proposed = await RunCalc("sprues", Loc.T("Choix des tiges côté arbre"), Step.Tiges,
+            var proposed = await RunCalc<List<Sprue>>("sprues", Loc.T("Choix des tiges côté arbre"), Step.Tiges,
                 () =>
                 {
                     var snap = Project.Snapshot();
@@ -410,7 +410,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task ProposeSprues()
     {
-        var sprues = await RunCalc("sprues", Loc.T("Choix des tiges de coulée"), Step.Tiges,
+        var sprues = await RunCalcAsync<List<Sprue>>("sprues", Loc.T("Choix des tiges de coulée"), Step.Tiges,
             async () =>
             {
                 // Sprues are only proposed on a model with an up-to-date hollowing; a null result
@@ -462,7 +462,7 @@ public partial class MainViewModel : ObservableObject
     private static StoneSeat CreateDefaultStone()
     {
         var s = new StoneSeat { Name = Loc.T("Prochaines pierres"), Diameter = 1.5 };
-        s.ApplyStylePreset(SettingStyle.Serti);
+        s.ApplyStylePreset(SettingStyle.Griffes);
         return s;
     }
 

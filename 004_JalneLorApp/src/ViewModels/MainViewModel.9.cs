@@ -144,7 +144,7 @@ public partial class MainViewModel : ObservableObject
             return;
         // Only single stones are limited to the classic pavilion style. Pavé zones pass this
         // check.
-        if (!PaveMode && NewStone.Style is not SettingStyle.ClassicPavilion && !Allowed("serti.type.all"))
+        if (!PaveMode && NewStone.Style is not SettingStyle.Grains && !Allowed("serti.type.all"))
             return;
         if (PaveMode)
         {
@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Enum.Parse throws on a name that is not a SettingStyle member.
         var s = Enum.Parse<SettingStyle>(style);
-        if (s != SettingStyle.ClassicPavilion && !Allowed("serti.type.all"))
+        if (s != SettingStyle.Grains && !Allowed("serti.type.all"))
         {
             // Re-raising the edited stone makes the view read back the unchanged style, undoing
             // the refused choice on screen.
@@ -512,9 +512,9 @@ public partial class MainViewModel : ObservableObject
             return stats;
         // The project's own source reuses its known bodies. Any other mesh is split into shells
         // here.
-        var bodies = ReferenceEquals(m, p.Source) ? p.Bodies : Builder.GroupShells(m.SplitComponents());
+        var bodies = ReferenceEquals(m, p.Source) ? p.Bodies : Builder.GroupShells(MeshTools.SplitComponents(m));
         double measured = bodies.Count == 1 ? m.SignedVolume() : Builder.MeasureVolume(bodies);
-        var stats2 = new ModelStats(bodies.Count, m.CountOpenEdges(), measured);
+        var stats2 = new ModelStats(bodies.Count, MeshTools.CountOpenEdges(m), measured);
         _stats.AddOrUpdate(m, stats2);
         return stats2;
     }

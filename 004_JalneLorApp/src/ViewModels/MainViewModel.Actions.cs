@@ -20,7 +20,7 @@ public partial class MainViewModel
         if (_restoring) return;
         // A gem colour change only recolours and schedules a commit, then returns before
         // ModelChanged, so results, simulations and hollowing stay valid.
-        if (e.PropertyName == nameof(PlacedFeature.GemColor))
+        if (e.PropertyName == nameof(StoneSeat.GemColor))
         {
             FeatureEdited?.Invoke(sender as PlacedFeature);
             RefreshGemColor();
@@ -122,7 +122,7 @@ public partial class MainViewModel
     {
         if (!CanImportStl()) return false;
         // La lecture se fait hors de l'interface.
-        var project = await RunBusy(Loc.T("Ouverture du modèle"), report => ReadProject(path, report));
+        var project = await RunBusyAsync(Loc.T("Ouverture du modèle"), report => ReadProject(path, report));
         if (project is null) return false;
         // Checked before Consume, so an empty file uses up neither counter.
         if (project.Source.TriangleCount == 0)
@@ -372,7 +372,7 @@ public partial class MainViewModel
             case Step.Decoupe: SelectedCut = null; SelectedHole = null; break;
             case Step.Tiges: SelectedSprue = null; SelectedBranch = null; break;
             // On the model page, the selected insert is kept while an insert tool is active.
-            case Step.Modele: if (InsertTool == InsertMode.None) SelectedInsertId = null; break;
+            case Step.Modele: if (InsertTool == InsertTool.None) SelectedInsertId = null; break;
         }
     }
 

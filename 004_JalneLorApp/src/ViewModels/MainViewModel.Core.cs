@@ -126,7 +126,7 @@ public partial class MainViewModel : ObservableObject
         // result ends the command without attaching.
         var tree = Magnet.HasTree(model)
             ? Magnet.Tree(model)
-            : await RunBusy(Loc.T("Préparation de l'aimant"),
+            : await RunBusyAsync(Loc.T("Préparation de l'aimant"),
                 _ => Magnet.Tree(model));
         if (tree == null) return;
 
@@ -173,8 +173,8 @@ public partial class MainViewModel : ObservableObject
     {
         // Without the all-styles feature, the new stone falls back to the grain style.
         if (!License.Can("serti.type.all").Allowed
-            && NewStone.Style != SettingStyle.Grain)
-            NewStone.ApplyStylePreset(SettingStyle.Grain);
+            && NewStone.Style != SettingStyle.Grains)
+            NewStone.ApplyStylePreset(SettingStyle.Grains);
         // Stone simulation is switched off once the project exceeds the pack's cap.
         if (SimulateStones && !StoneSimulationAllowed(out _))
             SimulateStones = false;
@@ -216,7 +216,7 @@ public partial class MainViewModel : ObservableObject
         if (d.Allowed) return true;
         // The reason is rewritten as an upsell only when the client state is Ok and a plan is
         // offered. Otherwise the original reason is shown.
-        if (License.Client?.State == JalneLor.Licensing.Core.LicenseState.Ok && d.UpsellPlan != null)
+        if (License.Client?.State == JalneLor.Licensing.Core.LicenseState.Active && d.UpsellPlan != null)
             d = d with { Reason = Loc.T("{0} fait partie du pack Full.", FeatureTitle(feature)) };
         Deny(d);
         return false;
@@ -248,7 +248,7 @@ public partial class MainViewModel : ObservableObject
         // feature even when Can reports it as allowed.
         bool exhausted = d.Remaining is 0 && License.Limit(feature) is > 0;
         if (d.Allowed && !exhausted) return true;
-        if (exhausted && License.Client?.State == JalneLor.Licensing.Core.LicenseState.Ok)
+        if (exhausted && License.Client?.State == JalneLor.Licensing.Core.LicenseState.Active)
             d = d with
             {
                 Allowed = false, UpsellPlan = "full",
@@ -327,7 +327,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (!HasModel) return;
 
-        var result = await RunCalc<PlasterResult>("sim", Loc.T("Simulation du plâtre"), Step.Simulation, async () =>
+        var result = await RunCalcAsync<PlasterResult>("sim", Loc.T("Simulation du plâtre"), Step.Simulation, async () =>
         {
             // The model is checked again because it may be gone by the time the calculation
             // starts. A hollow is required before simulating.

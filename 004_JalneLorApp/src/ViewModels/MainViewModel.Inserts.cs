@@ -82,7 +82,7 @@ public partial class MainViewModel
         _fusing = true;
         try
         {
-            fused = await RunBusy(attached.Count > 1 ? Loc.T("Réunion des pièces insérées avec le modèle") : Loc.T("Réunion de la pièce insérée avec le modèle"),
+            fused = await RunBusyAsync(attached.Count > 1 ? Loc.T("Réunion des pièces insérées avec le modèle") : Loc.T("Réunion de la pièce insérée avec le modèle"),
                 pr => InsertFusion.Compose(receiver, inserts, report,
                         new InlineProgress<double>(v => pr.Report((Loc.T("Union des volumes (un seul modèle)"), v)))));
         }
@@ -135,7 +135,7 @@ public partial class MainViewModel
             f.Position = move.Apply(f.Position);
             f.Normal = move.ApplyDirection(f.Normal).Normalized();
             // On a draped target the moved feature is pulled onto the shaped piece, within 1.0.
-            if (to3?.Nearest(f.Position, 1.0) is var e && e.HasValue) f.Position = e.Value.point;
+            if (to3?.Nearest(f.Position, 1.0) is var e && e.HasValue) f.Position = e.Value.Point;
         }
     }
 
@@ -197,7 +197,7 @@ public partial class MainViewModel
         // With an offset, the nearest surface point around the shifted grab is used; otherwise the
         // raw hit is used.
         var np = _surfaceOffset.LengthSquared > 0 && tree.Nearest(grab, _surfaceOffset.Length + 1.0) is var n && n.HasValue
-            ? (n.Value.point, n.Value.normal) : (first.Point, first.Normal);
+            ? (n.Value.Point, n.Value.Normal) : (first.Point, first.Normal);
         _live = Magnet.Slide(_live, np.Item1, Magnet.SurfaceNormal(tree, np.Item1, np.Item2, Magnet.ContactRadius(_live)));
         MagnetActive = true;
         InsertsMoved?.Invoke();

@@ -51,7 +51,7 @@ public partial class MainViewModel : ObservableObject
 
 
     private ProjectState? _state;
-    private DispatcherTimer _commitTimer;
+    private DispatcherTimer? _commitTimer;
     private bool _commitPending;
     private bool _restoring;
     private int _gesture;
@@ -74,7 +74,7 @@ public partial class MainViewModel : ObservableObject
     private List<double>? _cutVolumes;
 
 
-    private (string, List<List<Mesh>>, List<double>)? _appliedCut;
+    private (string Key, List<List<Mesh>> Parts, List<double> Volumes)? _appliedCut;
     private double _cutTilt;
     private double _cutPivot;
     private bool _tilting;

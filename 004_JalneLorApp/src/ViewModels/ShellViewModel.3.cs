@@ -250,7 +250,7 @@ public partial class ShellViewModel : ObservableObject
     {
         // A clash needs the same category and the same name, ignoring case. Files matching nothing
         // are dropped by OfType.
-        var clash = sending.Select(s => _cloud?.Files.FirstOrDefault(x => x.Category == s.Category && string.Equals(x.Name, s.Name, StringComparison.OrdinalIgnoreCase))).OfType<CloudFileInfo>().ToList();
+        var clash = sending.Select(s => _cloud?.Files.FirstOrDefault(x => x.Kind == s.Category && string.Equals(x.Name, s.Name, StringComparison.OrdinalIgnoreCase))).OfType<CloudFileInfo>().ToList();
         if (clash.Count == 0) return true;
         var what = clash.Count == 1
             ? Loc.T("« {0} » existe déjà dans votre cloud (envoyé le {1}).", clash[0].Name, Date(clash[0].UpdatedUnix))

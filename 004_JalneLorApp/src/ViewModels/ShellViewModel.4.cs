@@ -59,7 +59,7 @@ public partial class ShellViewModel : ObservableObject
         if (!Active.CanImportStl()) { return; }
         var path = MainViewModel.PickStl();
         if (path is null) { return; }
-        var doc = Open(new CastingProject(), Active.SelectedAlloy, activate: true);
+        var doc = Open(new CastingProject(), Active.SelectedAlloy, null, activate: true);
         // A failed load removes the new tab. It is never the only one here, so Close does not
         // refuse it.
         if (!await doc.LoadStl(path)) { Close(doc); }
@@ -285,7 +285,7 @@ public partial class ShellViewModel : ObservableObject
         var listWasOpen = ProjectsOpen;
         ProjectsOpen = false;     // a parallel load may already have the list on screen
 
-        var result = await Active.RunBusy(Loc.T("Ouverture du projet"), p =>
+        var result = await Active.RunBusyAsync(Loc.T("Ouverture du projet"), p =>
         {
             var w = ProjectFile.Load(path, p);
 

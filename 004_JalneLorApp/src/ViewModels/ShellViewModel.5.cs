@@ -104,7 +104,7 @@ public partial class ShellViewModel : ObservableObject
         // The disk is scanned only when nothing was just recovered.
         if (!any)
             any = await Task.Run(HasAnyProject);                                  // des fichiers, pas des entrées
-        if (any) ShowProjects(pin: true);
+        if (any) ShowProjects(startup: true);
     }
 
     /// <summary>
@@ -436,12 +436,12 @@ public partial class ShellViewModel : ObservableObject
             UpdateLastResult = result.Status switch
             {
                 UpdateStatus.UpToDate => Loc.T("SolbeZa est à jour (vérifié à {0:HH:mm}).", DateTime.Now),
-                UpdateStatus.Offline => Loc.T("Serveur de mises à jour injoignable : nouvel essai plus tard. Rien n'est bloqué."),
-                UpdateStatus.Unverified => Loc.T("Une version proposée a été refusée car sa signature ou son contenu ne correspond pas : elle n'a pas été installée."),
-                UpdateStatus.Error => result.Message ?? "",
+                UpdateStatus.Unavailable => Loc.T("Serveur de mises à jour injoignable : nouvel essai plus tard. Rien n'est bloqué."),
+                UpdateStatus.Rejected => Loc.T("Une version proposée a été refusée car sa signature ou son contenu ne correspond pas : elle n'a pas été installée."),
+                UpdateStatus.NotConfigured => result.Message ?? "",
                 _ => "",
             };
-            if (result.Status == UpdateStatus.Unverified)          // trace diagnostique sur le poste, sans bruit pour l'opérateur
+            if (result.Status == UpdateStatus.Rejected)          // trace diagnostique sur le poste, sans bruit pour l'opérateur
                 App.Log(new InvalidOperationException("Mise à jour refusée : " + result.Message));
 
             if (result.Status != UpdateStatus.Available || result.Offer is null)

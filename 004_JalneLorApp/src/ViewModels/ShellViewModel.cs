@@ -43,9 +43,9 @@ public partial class ShellViewModel : ObservableObject
             var c = License.Client!;
             return c.State switch
             {
-                LicenseState.Valid => (c.PlanCode == "full" ? Loc.T("Pack Full") : Loc.T("Pack Free")),
-                LicenseState.Offline => (c.PlanCode == "full" ? Loc.T("Pack Full") : Loc.T("Pack Free")) + Loc.T(" · hors-ligne"),
-                LicenseState.NoSession => Loc.T("Se connecter"),
+                LicenseState.Active => (c.PlanCode == "full" ? Loc.T("Pack Full") : Loc.T("Pack Free")),
+                LicenseState.OfflineGrace => (c.PlanCode == "full" ? Loc.T("Pack Full") : Loc.T("Pack Free")) + Loc.T(" · hors-ligne"),
+                LicenseState.NotActivated => Loc.T("Se connecter"),
                 _ => Loc.T("Pack Free · ") + StateShort(c.State),
             };
         }
@@ -60,9 +60,9 @@ public partial class ShellViewModel : ObservableObject
             var c = License.Client!;
             // The offline date appears only when a grace end is known. Otherwise an offline state
             // falls through to the email.
-            if (c.State == LicenseState.Offline && c.OfflineGraceEndsUnix is { } grace)
+            if (c.State == LicenseState.OfflineGrace && c.OfflineGraceEndsUnix is { } grace)
                 return Loc.T("Droits valables hors-ligne jusqu'au {0:dd/MM/yyyy}", DateTimeOffset.FromUnixTimeSeconds(grace).ToLocalTime());
-            if (c.State == LicenseState.NoSession) return Loc.T("Compte gratuit ou Full");
+            if (c.State == LicenseState.NotActivated) return Loc.T("Compte gratuit ou Full");
             return AccountEmail;
         }
     }
@@ -85,7 +85,7 @@ public partial class ShellViewModel : ObservableObject
         LicenseState.Expired => Loc.T("expiré"),
         LicenseState.Revoked => Loc.T("révoqué"),
         LicenseState.Suspended => "suspendu",
-        LicenseState.NeedsRecheck => Loc.T("à vérifier"),
+        LicenseState.Tampered => Loc.T("à vérifier"),
         _ => "",
     };
 
@@ -231,7 +231,7 @@ public partial class ShellViewModel : ObservableObject
             var err = License.Client?.LastError;
             // A client error takes precedence and is flagged as an error. Otherwise the state is
             // described, as NoSession when there is no client.
-            Message(err ?? AppLicense.Describe(License.Client?.State ?? LicenseState.NoSession), err is not null);
+            Message(err ?? AppLicense.Describe(License.Client?.State ?? LicenseState.NotActivated), err is not null);
         });
     }
 
@@ -275,7 +275,7 @@ public partial class ShellViewModel : ObservableObject
     private static readonly string SessionFolder = Path.Combine(SessionsFolder, "session-" + Environment.ProcessId);
 
 
-    private List<(MainViewModel Vm, (object Tool, object Work, bool Modified) RestoreArg)> _savedMark;
+    private List<(MainViewModel doc, (object, object, bool) token)>? _savedMark;
 
     private string? _recoveredSource;
     private bool _saving;

@@ -1,0 +1,192 @@
+using System.Reflection;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using JalneLor.Core.Casting;
+using JalneLor.Core.Geometry;
+using JalneLor.Core.I18n;
+
+namespace JalneLor.App.ViewModels;
+
+/// <summary>The recording side of undo and redo: each settled change of the project becomes a state.</summary>
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>The surface probe of the model, built on first use (<see cref="Probe"/>).</summary>
+    private SurfaceProbe? _probe;
+
+    /// <summary>The feature properties a state records: public, readable and writable, in a fixed order.</summary>
+    static PropertyInfo[] Settable(Type t) => _settable.GetOrAdd(t, static type => type
+        .GetProperties(BindingFlags.Public | BindingFlags.Instance)
+        .Where(p => p.CanRead && p.GetSetMethod() is not null && p.GetIndexParameters().Length == 0)
+        .OrderBy(p => p.Name, StringComparer.Ordinal).ToArray());
+
+    /// <summary>The project as it stands: meshes by reference, lists and feature values copied.</summary>
+    ProjectState Capture()
+    {
+        var p = Project;
+        return new ProjectState
+        {
+            Source = p.Source, Bodies = p.CachedBodies, HollowData = p.HollowData,
+            AppliedCuts = [.. p.AppliedCuts], OriginalDiagonal = p.OriginalDiagonal,
+            Hollow = (p.Hollow.Enabled, p.Hollow.WallThickness, p.Hollow.VoxelSize, p.Hollow.MinCavityVolume),
+            Up = p.Up, HiddenSide = p.HiddenSide, LidOpened = p.LidOpened,
+            Vents = [.. p.Vents], Stones = [.. p.Stones], Paves = [.. p.Paves], Cuts = [.. p.Cuts],
+            Holes = [.. p.Holes], Sprues = [.. p.Sprues], Branches = [.. p.Branches],
+            Receiver = p.Receiver, Inserts = [.. p.Inserts], ComposedFor = p.ComposedFor?.ToList(),
+            Values = p.AllFeatures().ToDictionary(f => f, f => Values(f)!),
+        };
+    }
+
+    /// <summary>Names the change about to be made; the next recorded state carries this name.</summary>
+    void NameAction(string label) => _actionLabel = label;
+
+    /// <summary>Records the project as a new state when it differs from the last one.</summary>
+    void Commit()
+    {
+        _commitTimer?.Stop();
+        _commitPending = false;
+        var now = Capture();
+        if (_state is null) { _state = now; RefreshHistory(); return; }
+        if (Same(_state, now)) { _actionLabel = null; RefreshHistory(); return; }
+        now.Label = _actionLabel ?? Describe(_state, now);
+        _actionLabel = null;
+        _undo.Add(_state);
+        _state = now;
+        _redo.Clear();
+        Trim();
+        RefreshHistory();
+        RaiseStateChanged();
+    }
+
+    /// <summary>Records the change once the edits settle (a drag, a typed number), outside gestures and calculations.</summary>
+    void ScheduleCommit()
+    {
+        if (_restoring) return;
+        _commitPending = true;
+        if (_commitTimer is null)
+        {
+            if (System.Windows.Application.Current?.Dispatcher is not { } ui) { Commit(); return; }
+            _commitTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(700), DispatcherPriority.Background, (_, _) =>
+            {
+                if (_gesture > 0 || IsBusy) return;
+                Commit();
+            }, ui);
+        }
+        _commitTimer.Stop();
+        _commitTimer.Start();
+        UndoCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>A new project starts a new history, whose first state is the project as loaded.</summary>
+    void ResetHistory()
+    {
+        _commitTimer?.Stop();
+        _commitPending = false;
+        _actionLabel = null;
+        _undo.Clear();
+        _redo.Clear();
+        _state = null;
+        Commit();
+    }
+
+    /// <summary>A drag or a handle gesture: its intermediate moves are one change, recorded when it ends.</summary>
+    public void BeginGesture() => _gesture++;
+
+    public void EndGesture()
+    {
+        if (_gesture > 0) _gesture--;
+        if (_gesture == 0 && _commitPending) Commit();
+    }
+
+    public bool InGesture => _gesture > 0;
+
+    /// <summary>Adds a feature to the collection of its kind.</summary>
+    static void AddFeature(CastingProject p, PlacedFeature f)
+    {
+        switch (f)
+        {
+            case VentPatch v: p.Vents.Add(v); break;
+            case StoneSeat s: p.Stones.Add(s); break;
+            case PaveZone z: p.Paves.Add(z); break;
+            case CutPlane c: p.Cuts.Add(c); break;
+            case DrillHole h: p.Holes.Add(h); break;
+            case Sprue s: p.Sprues.Add(s); break;
+            case Branch b: p.Branches.Add(b); break;
+        }
+    }
+
+    static void RemoveFeature(CastingProject p, PlacedFeature f)
+    {
+        switch (f)
+        {
+            case VentPatch v: p.Vents.Remove(v); break;
+            case StoneSeat s: p.Stones.Remove(s); break;
+            case PaveZone z: p.Paves.Remove(z); break;
+            case CutPlane c: p.Cuts.Remove(c); break;
+            case DrillHole h: p.Holes.Remove(h); break;
+            case Sprue s: p.Sprues.Remove(s); break;
+            case Branch b: p.Branches.Remove(b); break;
+        }
+    }
+
+    /// <summary>After a part or a lid left the piece: what was computed for the whole piece is redone.</summary>
+    void AfterPartsChanged()
+    {
+        _ventVersion++; _paveVersion++; ResetProbe();
+        HollowStale = Hollow.Enabled && Project.HollowData == null;
+        Simulation = null; MetalSim = null; Result = null; CutPreview = null;
+        RefreshCutApplied();
+        if (SelectedVent != null && !Project.Vents.Contains(SelectedVent)) SelectedVent = null;
+        if (SelectedStone != null && !Project.Stones.Contains(SelectedStone)) SelectedStone = null;
+        if (SelectedPave != null && !Project.Paves.Contains(SelectedPave)) SelectedPave = null;
+        if (SelectedCut != null && !Project.Cuts.Contains(SelectedCut)) SelectedCut = null;
+        if (SelectedHole != null && !Project.Holes.Contains(SelectedHole)) SelectedHole = null;
+        if (SelectedSprue != null && !Project.Sprues.Contains(SelectedSprue)) SelectedSprue = null;
+        if (SelectedBranch != null && !Project.Branches.Contains(SelectedBranch)) SelectedBranch = null;
+        RefreshInfo(); RefreshHollowInfo(); RefreshStoneItems(); RefreshSteps();
+        Notify(SceneChange.Model | SceneChange.Inner | SceneChange.Features | SceneChange.Simulation
+            | SceneChange.Result | SceneChange.CutPreview | SceneChange.ZoomExtents);
+    }
+
+    /// <summary>Another tab closed: what pointed at it here lets go of it.</summary>
+    public void OnTabClosed(MainViewModel closed)
+    {
+        if (_partUndo?.Tab == closed) _partUndo = _partUndo with { Tab = null! };
+        foreach (var s in _undo.Concat(_redo).Append(_state))
+            if (s?.IsolatedTab == closed) s.IsolatedTab = null;
+    }
+
+    /// <summary>Moves a sprue to a surface point; unless its direction is fixed, it turns toward the tree again.</summary>
+    void PlaceSprue(Sprue sp, Vec3 p, Vec3 n)
+    {
+        sp.Position = p;
+        if (!sp.FixedDirection) sp.Normal = SprueDirection(Probe.SmoothNormal(p, 0.6, n));
+    }
+
+    /// <summary>The gem colour being edited: the selected stone's or pavé's, else the next stones'.</summary>
+    string EditedGemColor => SelectedStone?.GemColor ?? SelectedPave?.GemColor ?? (PaveMode ? NewPave.GemColor : NewStone.GemColor);
+
+    public string GemName => Gems.NameOf(EditedGemColor);
+
+    /// <summary>What the gem swatches apply to.</summary>
+    public string GemTargetText => SelectedStone != null ? Loc.T("Pierre « {0} »", SelectedStone.Name)
+        : SelectedPave != null ? Loc.T("Pavé « {0} »", SelectedPave.Name)
+        : PaveMode ? Loc.T("Prochains pavés") : Loc.T("Prochaines pierres");
+
+    void RefreshGemColor()
+    {
+        OnPropertyChanged(nameof(GemName));
+        OnPropertyChanged(nameof(GemTargetText));
+        OnPropertyChanged(nameof(TileGem));
+        Notify(SceneChange.Features);
+    }
+
+    /// <summary>The built piece's figures for the Export step.</summary>
+    void RefreshExportInfo()
+    {
+        if (Result is not { } r) { ResultSummary = ""; ResultNotes = ""; return; }
+        ResultSummary = Loc.T("{0} g en {1}", Fr.N(SelectedAlloy.Grams(r.Volume), 2), SelectedAlloy.Label)
+            + (r.Parts.Count > 1 ? Loc.T(" · {0} parties", r.Parts.Count) : "")
+            + Loc.T(" · {0} mm³", Fr.N(r.Volume, 1));
+        ResultNotes = string.Join("\n", r.Notes);
+    }
+}
