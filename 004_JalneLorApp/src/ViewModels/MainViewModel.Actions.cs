@@ -377,7 +377,7 @@ public partial class MainViewModel
     }
 
     [RelayCommand]
-    private void NextStep() { if (CurrentStep < Step.Coulee) CurrentStep++; }
+    private void NextStep() { if (CurrentStep < Step.Export) CurrentStep++; }
 
     [RelayCommand]
     private void PreviousStep() { if (CurrentStep > Step.Modele) CurrentStep--; }

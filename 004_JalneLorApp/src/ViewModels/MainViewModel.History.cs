@@ -179,14 +179,4 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(TileGem));
         Notify(SceneChange.Features);
     }
-
-    /// <summary>The built piece's figures for the Export step.</summary>
-    void RefreshExportInfo()
-    {
-        if (Result is not { } r) { ResultSummary = ""; ResultNotes = ""; return; }
-        ResultSummary = Loc.T("{0} g en {1}", Fr.N(SelectedAlloy.Grams(r.Volume), 2), SelectedAlloy.Label)
-            + (r.Parts.Count > 1 ? Loc.T(" · {0} parties", r.Parts.Count) : "")
-            + Loc.T(" · {0} mm³", Fr.N(r.Volume, 1));
-        ResultNotes = string.Join("\n", r.Notes);
-    }
 }

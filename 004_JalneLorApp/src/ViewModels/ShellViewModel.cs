@@ -120,8 +120,8 @@ public partial class ShellViewModel : ObservableObject
         // A missing remaining count falls back to the full allowance. For example, a null
         // remaining with a limit of 10 shows 10 of 10.
         string Left(long? r, long of) => Loc.T("{0} restant{1} sur {2}", r ?? of, Loc.Pl(r ?? of), of);
-        // Same mapping as Lim, but shows what is left and adds the "this month" suffix.
-        string Rest(string l) => License.Limit(l) switch { 0 => Loc.T("non inclus"), null => Loc.T("illimité"), var lim => Left(License.Remaining(l), lim.Value) + Loc.T(" ce mois-ci") };
+        // Same mapping as Lim, but shows what is left, with the "this month" suffix for a monthly quota.
+        string Rest(string l) => License.Limit(l) switch { 0 => Loc.T("non inclus"), null => Loc.T("illimité"), var lim => Left(License.Remaining(l), lim.Value) + (License.Monthly(l) ? Loc.T(" ce mois-ci") : "") };
         // Cleared before the enforcement check, so the table is empty when licences are not
         // enforced.
         Usage.Clear();
