@@ -60,7 +60,7 @@ public static class Fr
 {
     /// <summary>A number with at most <paramref name="decimals"/> decimals, in the interface culture (« 1 234,5 »).</summary>
     public static string N(double value, int decimals = 1) =>
-        value.ToString("#,##0." + new string('#', Math.Max(0, decimals)), Loc.Culture).TrimEnd(',', '.');
+        value.ToString("#,##0." + new string('#', Math.Max(0, decimals)), Loc.Culture);
 }
 
 /// <summary>Background work: a task on the thread pool, so the interface thread stays free.</summary>
