@@ -99,52 +99,28 @@ public partial class MainViewModel : ObservableObject
 
     public bool InGesture => _gesture > 0;
 
-    /// <summary>Adds a feature to the collection of its kind.</summary>
-    static void AddFeature(CastingProject p, PlacedFeature f)
+    /// <summary>The project's collection for a feature's kind.</summary>
+    static System.Collections.IList Collection(CastingProject p, PlacedFeature f) => f switch
     {
-        switch (f)
-        {
-            case VentPatch v: p.Vents.Add(v); break;
-            case StoneSeat s: p.Stones.Add(s); break;
-            case PaveZone z: p.Paves.Add(z); break;
-            case CutPlane c: p.Cuts.Add(c); break;
-            case DrillHole h: p.Holes.Add(h); break;
-            case Sprue s: p.Sprues.Add(s); break;
-            case Branch b: p.Branches.Add(b); break;
-        }
-    }
+        VentPatch => p.Vents,
+        StoneSeat => p.Stones,
+        PaveZone => p.Paves,
+        CutPlane => p.Cuts,
+        DrillHole => p.Holes,
+        Sprue => p.Sprues,
+        _ => p.Branches,
+    };
 
-    static void RemoveFeature(CastingProject p, PlacedFeature f)
-    {
-        switch (f)
-        {
-            case VentPatch v: p.Vents.Remove(v); break;
-            case StoneSeat s: p.Stones.Remove(s); break;
-            case PaveZone z: p.Paves.Remove(z); break;
-            case CutPlane c: p.Cuts.Remove(c); break;
-            case DrillHole h: p.Holes.Remove(h); break;
-            case Sprue s: p.Sprues.Remove(s); break;
-            case Branch b: p.Branches.Remove(b); break;
-        }
-    }
+    static void AddFeature(CastingProject p, PlacedFeature f) => Collection(p, f).Add(f);
 
-    /// <summary>After a part or a lid left the piece: what was computed for the whole piece is redone.</summary>
+    static void RemoveFeature(CastingProject p, PlacedFeature f) => Collection(p, f).Remove(f);
+
+    /// <summary>After a part or a lid left the piece: the same refresh as after an undo, but the part set aside keeps its undo.</summary>
     void AfterPartsChanged()
     {
-        _ventVersion++; _paveVersion++; ResetProbe();
-        HollowStale = Hollow.Enabled && Project.HollowData == null;
-        Simulation = null; MetalSim = null; Result = null; CutPreview = null;
-        RefreshCutApplied();
-        if (SelectedVent != null && !Project.Vents.Contains(SelectedVent)) SelectedVent = null;
-        if (SelectedStone != null && !Project.Stones.Contains(SelectedStone)) SelectedStone = null;
-        if (SelectedPave != null && !Project.Paves.Contains(SelectedPave)) SelectedPave = null;
-        if (SelectedCut != null && !Project.Cuts.Contains(SelectedCut)) SelectedCut = null;
-        if (SelectedHole != null && !Project.Holes.Contains(SelectedHole)) SelectedHole = null;
-        if (SelectedSprue != null && !Project.Sprues.Contains(SelectedSprue)) SelectedSprue = null;
-        if (SelectedBranch != null && !Project.Branches.Contains(SelectedBranch)) SelectedBranch = null;
-        RefreshInfo(); RefreshHollowInfo(); RefreshStoneItems(); RefreshSteps();
-        Notify(SceneChange.Model | SceneChange.Inner | SceneChange.Features | SceneChange.Simulation
-            | SceneChange.Result | SceneChange.CutPreview | SceneChange.ZoomExtents);
+        var (undo, text) = (_partUndo, UndoPartText);
+        AfterRestore();
+        (_partUndo, UndoPartText) = (undo, text);
     }
 
     /// <summary>Another tab closed: what pointed at it here lets go of it.</summary>
