@@ -113,6 +113,7 @@ public class ModelJobsTests
         thin.Hollow.Enabled = true;
         thin.Hollow.VoxelSize = 0.2;
         Assert.Equal(0, Builder.EnsureHollow(thin, null).CavityCount);
+        Assert.Contains("La pièce est trop fine pour être évidée avec cette épaisseur de paroi.", Builder.Build(thin).Notes);
     }
 
     [Fact]
@@ -250,5 +251,11 @@ public class ModelJobsTests
         using (var zip = System.IO.Compression.ZipFile.Open(empty, System.IO.Compression.ZipArchiveMode.Create)) zip.CreateEntry("autre.txt");
         var e = Assert.Throws<InvalidDataException>(() => ProjectFile.Load(empty));
         Assert.StartsWith("Ce fichier n'est pas un projet", e.Message);
+
+        // A project from a newer format is refused rather than half read.
+        var newer = new FolderStore(Directory.CreateTempSubdirectory().FullName);
+        newer.Write(ProjectFile.ManifestName, s => s.Write(System.Text.Encoding.UTF8.GetBytes("{\"format\": 99, \"tabs\": []}")));
+        e = Assert.Throws<InvalidDataException>(() => ProjectFile.Read(newer));
+        Assert.Contains("version plus récente", e.Message);
     }
 }
