@@ -249,18 +249,15 @@ public static class MeshTools
     public static void RepairSmallDefects(Mesh m, double maxWidth = 3e-4, double maxLength = 2.5)
     {
         var ids = PositionIds(m);
-        var directed = new Dictionary<(int, int), int>();
         var uses = EdgeUses(m, ids);
+        // Border edges reversed: walking them goes round each hole.
+        var next = new Dictionary<int, int>();
         for (int t = 0; t < m.TriangleCount; t++)
             for (int k = 0; k < 3; k++)
             {
-                int a = m.Indices[3 * t + k], b = m.Indices[3 * t + (k + 1) % 3];
-                int ia = ids[a], ib = ids[b];
-                if (ia != ib && uses.GetValueOrDefault(ia < ib ? (ia, ib) : (ib, ia)) == 1) directed[(ib, ia)] = 0;
+                int ia = ids[m.Indices[3 * t + k]], ib = ids[m.Indices[3 * t + (k + 1) % 3]];
+                if (ia != ib && uses.GetValueOrDefault(ia < ib ? (ia, ib) : (ib, ia)) == 1) next.TryAdd(ib, ia);
             }
-        // Border edges reversed: walking them goes round each hole.
-        var next = new Dictionary<int, int>();
-        foreach (var (a, b) in directed.Keys) next.TryAdd(a, b);
         var done = new HashSet<int>();
         foreach (var start in next.Keys.ToList())
         {
