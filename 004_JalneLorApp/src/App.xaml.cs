@@ -47,10 +47,11 @@ public partial class App : Application
         splash.Cancelled += () => { cancelled = true; Shutdown(); };
         splash.Show();
         splash.Status = Loc.T("Préparation de l'atelier…");
-        // The window is built while the splash shows; it reads the command-line files itself.
-        var window = new MainWindow();
-        await Task.Delay(TimeSpan.FromSeconds(1.5));
+        // The splash paints first; the window is then built while it shows, and reads the
+        // command-line files itself.
+        await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         if (cancelled) return;
+        var window = new MainWindow();
         MainWindow = window;
         window.Show();
         await splash.CloseWithFadeAsync();
