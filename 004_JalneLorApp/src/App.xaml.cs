@@ -49,7 +49,7 @@ public partial class App : Application
         splash.Status = Loc.T("Préparation de l'atelier…");
         // The splash paints first; the window is then built while it shows, and reads the
         // command-line files itself.
-        await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+        await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         if (cancelled) return;
         var window = new MainWindow();
         MainWindow = window;

@@ -10,18 +10,11 @@ namespace JalneLor.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    /// <summary>
-    /// The initializer runs once per instance, so this text stays in the language active at
-    /// construction unless it is reassigned.
-    /// </summary>
     [ObservableProperty]
-    public partial string GoldDetail { get; set; } = Loc.T("modal.gold.detail");
+    public partial string GoldDetail { get; set; } = "";
 
-    /// <summary>
-    /// Same one-time lookup as GoldDetail.
-    /// </summary>
     [ObservableProperty]
-    public partial string GoldInjected { get; set; } = Loc.T("modal.gold.injected");
+    public partial string GoldInjected { get; set; } = "";
 
 
 

@@ -49,7 +49,7 @@ namespace JalneLor.App.ViewModels
         private bool cloudMessageIsError;
 
         [ObservableProperty]
-        private string cloudUsageText = "Non mesuré";
+        private string cloudUsageText = string.Empty;
 
         [ObservableProperty]
         private double cloudUsage;
@@ -58,10 +58,10 @@ namespace JalneLor.App.ViewModels
         private bool cloudUsageHigh;
 
         [ObservableProperty]
-        private string cloudCountsText = "0 projets · 0 Mo utilisés.";
+        private string cloudCountsText = string.Empty;
 
         [ObservableProperty]
-        private string cloudPlanText = "Plan inconnu.";
+        private string cloudPlanText = string.Empty;
 
         /// <summary>
         /// This also feeds CloudCanSend, so this field and CloudBusy both need the notification.
@@ -82,15 +82,15 @@ namespace JalneLor.App.ViewModels
         [ObservableProperty]
         private bool cloudCanManage;
         [ObservableProperty]
-        private string? cloudTransferText = "Non mesuré";
+        private string? cloudTransferText;
         [ObservableProperty]
         private double cloudTransfer;
         [ObservableProperty]
-        private string? cloudAccountText = "Auto-sauvegarde inactive.";
+        private string? cloudAccountText;
 
 
         [ObservableProperty]
-        private string? projectPath = string.Empty;
+        private string? projectPath;
 
         [ObservableProperty]
         private string projectStatus = string.Empty;
