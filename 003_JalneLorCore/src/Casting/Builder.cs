@@ -407,10 +407,14 @@ public static class Builder
         foreach (var b in bodies) bounds.Include(b.GetBounds());
         var size = VoxelGrid.SuggestSize(bounds, 300);
         var g = VoxelGrid.Around(bounds, size, 0.1, 30_000_000L);
-        var mask = g.Voxelize(MeshTools.Merge(bodies));
+        // Voxelize fills every closed component whatever its winding, so the inward-facing shells
+        // are filled apart and taken out as cavities.
+        var comps = bodies.SelectMany(b => MeshTools.SplitComponents(b)).ToList();
+        var mask = g.Voxelize(MeshTools.Merge(comps.Where(s => s.SignedVolume() > 0)));
+        var cavities = g.Voxelize(MeshTools.Merge(comps.Where(s => s.SignedVolume() < 0)));
         // The result is the count of filled voxels times the voxel volume, so it is approximate at
         // the grid resolution.
-        return mask.LongCount(x => x) * g.VoxelVolume;
+        return Enumerable.Range(0, mask.Length).LongCount(q => mask[q] && !cavities[q]) * g.VoxelVolume;
     }
 
     /// <summary>Soustrait les outils qui touchent la pièce, par lots deux à deux disjoints.</summary>

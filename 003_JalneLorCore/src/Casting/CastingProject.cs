@@ -135,7 +135,7 @@ public sealed class CastingProject : Observable
 
     /// <summary>Les corps du modèle de travail, regroupés en coques ; calculés à la première demande et
     /// oubliés dès que le modèle change.</summary>
-    public IReadOnlyList<Mesh> Bodies => _bodies ??= Builder.GroupShells(MeshTools.SplitComponents(_source));
+    public IReadOnlyList<Mesh> Bodies => _bodies ??= Builder.GroupShells(MeshTools.SplitComponents(_source, [.. AppliedPlanes]));
 
     /// <summary>Les corps déjà calculés, sans les calculer (<c>null</c> s'ils ne le sont pas).</summary>
     public IReadOnlyList<Mesh>? CachedBodies => _bodies;

@@ -88,6 +88,7 @@ public static class SpruePlanner
             // Parmi les points les mieux notés, le premier dont la tige
             // a le champ libre.
             Sprue? chosen = null;
+            int chosenStart = -1;
             // Only the 400 best candidates are tried, and the first with a clear path wins.
             foreach (var c in scored.OrderByDescending(c => c.score).Take(400))
             {
@@ -108,6 +109,7 @@ public static class SpruePlanner
                         "Partie la plus épaisse accessible ({0:0.0} mm), orientée vers l'arbre.",
                         c.thickAt)
                 };
+                chosenStart = c.start;
                 break;
             }
             if (chosen == null) continue;
@@ -117,8 +119,8 @@ public static class SpruePlanner
             var (k0, k1, k2) = g.Cell(chosen.Position - chosen.Normal * g.Size);
             // An off-grid attachment means no second sprue for this part.
             if (!g.InRange(k0, k1, k2)) continue;
-            float[] wide0 = Widest(g, model.Metal, dist, labels, part,
-                g.Index(k0, k1, k2));
+            // The route search starts where the part is as thick as the chosen candidate.
+            float[] wide0 = Widest(g, model.Metal, dist, labels, part, chosenStart);
 
             int added = 0;
             // Une seconde tige n'est retenue que sur une zone assez épaisse
@@ -153,8 +155,7 @@ public static class SpruePlanner
                 added++;
                 (int t1, int t2, int t3) = g.Cell(c.pos - c.fromTree * g.Size);
                 if (!g.InRange(t1, t2, t3)) continue;
-                float[] wide0b = Widest(g, model.Metal, dist, labels, part,
-                    g.Index(t1, t2, t3));
+                float[] wide0b = Widest(g, model.Metal, dist, labels, part, c.start);
                 for (int k = 0; k < wide0.Length; k++)
                     wide0[k] = Math.Max(wide0[k], wide0b[k]);
             }

@@ -3,13 +3,15 @@ namespace JalneLor.Core.Geometry;
 /// <summary>Mesh housekeeping: components, welding, open edges, small repairs, orientation, smoothing.</summary>
 public static class MeshTools
 {
-    /// <summary>Vertex ids merged by position, so meshes whose triangles do not share indices still connect.</summary>
-    private static int[] PositionIds(Mesh m)
+    /// <summary>Vertex ids merged by position, so meshes whose triangles do not share indices still connect;
+    /// a vertex on a joint plane keeps its own id, so pieces touching there stay apart.</summary>
+    private static int[] PositionIds(Mesh m, IReadOnlyList<Plane>? joints = null)
     {
         var ids = new int[m.VertexCount];
         var seen = new Dictionary<Vec3, int>();
         for (int i = 0; i < ids.Length; i++)
         {
+            if (joints is not null && joints.Any(pl => Math.Abs(pl.Distance(m.Vertices[i])) < Tolerance.Weld)) { ids[i] = i; continue; }
             if (!seen.TryGetValue(m.Vertices[i], out var id)) seen[m.Vertices[i]] = id = i;
             ids[i] = id;
         }
@@ -22,10 +24,11 @@ public static class MeshTools
         return x;
     }
 
-    /// <summary>The connected pieces of a mesh (triangles sharing a vertex), in the order of their first triangle.</summary>
-    public static List<Mesh> SplitComponents(Mesh m)
+    /// <summary>The connected pieces of a mesh (triangles sharing a vertex), in the order of their first triangle;
+    /// across <paramref name="joints"/> (applied cuts) only shared indices connect.</summary>
+    public static List<Mesh> SplitComponents(Mesh m, IReadOnlyList<Plane>? joints = null)
     {
-        var ids = PositionIds(m);
+        var ids = PositionIds(m, joints);
         var parent = Enumerable.Range(0, m.VertexCount).ToArray();
         for (int t = 0; t < m.TriangleCount; t++)
         {

@@ -118,8 +118,10 @@ public class CastingJobsTests
     {
         var p = new CastingProject { Source = Shapes.Dumbbell() };
         var sprues = SpruePlanner.Propose(p);
-        Assert.NotEmpty(sprues);
+        Assert.Equal(2, sprues.Count);                                           // one per lump, across the narrow bar
+        Assert.Single(sprues, s => s.Position.X < 8);
         Assert.All(sprues, s => Assert.True(Vec3.Dot(s.Normal, -p.Up) > 0));   // toward the hidden side below
+        Assert.Single(SpruePlanner.Propose(new CastingProject { Source = Shapes.Cube() }));   // a uniform block: one
 
         var sprue = new Sprue { Position = new Vec3(3, 3, 0), Normal = -Vec3.UnitZ };
         var branch = new Branch { Sprue = sprue, Position = new Vec3(13, 3, 0), Normal = -Vec3.UnitZ, Diameter = 1 };

@@ -44,9 +44,11 @@ public class ModelJobsTests
             Assert.Single(bodies);
             Assert.Equal(1000, Builder.MeasureVolume(bodies), 6);
         }
-        // Two separate bodies are measured on voxels, about their total.
-        var two = new List<Mesh> { Shapes.Cube(), Shapes.Box(new Vec3(20, 0, 0), new Vec3(30, 10, 10)) };
-        Assert.InRange(Builder.MeasureVolume(two), 1900, 2100);
+        // Two separate bodies are measured on voxels, about their total; a cavity stays empty.
+        var cavity = Shapes.Box(new Vec3(22, 2, 2), new Vec3(28, 8, 8));
+        cavity.FlipAll();
+        var two = new List<Mesh> { Shapes.Cube(), MeshTools.Merge([Shapes.Box(new Vec3(20, 0, 0), new Vec3(30, 10, 10)), cavity]) };
+        Assert.InRange(Builder.MeasureVolume(two), 1734, 1834);
     }
 
     [Fact]
@@ -126,14 +128,24 @@ public class ModelJobsTests
         Assert.InRange(neck.Position.X, 6, 10);
         Assert.True(Math.Abs(neck.Normal.X) > 0.9);
         p.Cuts.Add(neck);
+        var right = new CutPlane { Position = new Vec3(13, 3, 3), Normal = Vec3.UnitX };
+        p.Cuts.Add(right);
 
         var parts = PartSplitter.Parts(p);
-        Assert.Equal(2, parts.Count);
+        Assert.Equal(3, parts.Count);
         Assert.All(parts, part => Assert.All(part, b => Assert.Equal(0, MeshTools.CountOpenEdges(b))));
 
-        var removal = PartSplitter.Remove(parts, 1, new[] { (neck.Position, neck.Normal) }, new[] { new Vec3(15, 3, 6), new Vec3(1, 3, 6) });
-        Assert.Equal(new[] { parts[1][0].SignedVolume() > 0 }, new[] { removal.Removed.SignedVolume() > 0 });
-        Assert.NotEqual(removal.OnRemoved[0], removal.OnRemoved[1]);
+        // The left part goes; the cut between the other two stays applied and keeps them apart.
+        int left = parts.FindIndex(part => part[0].GetBounds().Min.X < 1);
+        var removal = PartSplitter.Remove(parts, left, new[] { (neck.Position, neck.Normal), (right.Position, right.Normal) },
+            new[] { new Vec3(15, 3, 6), new Vec3(1, 3, 6) });
+        Assert.Equal(new[] { false, true }, removal.OnRemoved);
+        Assert.Equal((right.Position, right.Normal), removal.KeptCuts.Single());
+        p.Cuts.Clear();
+        p.AppliedCuts.AddRange(removal.KeptCuts);
+        p.Source = removal.Kept;
+        Assert.Equal(2, PartSplitter.Parts(p).Count);
+        Assert.Equal(2, Builder.Build(p).Parts.Count);
     }
 
     [Fact]
