@@ -188,7 +188,7 @@ public sealed class LicenseClient : ILicenseService, IEntitlementService, IQuota
         long graceEnd = Load(KLastRefresh) + t.GraceSeconds;
         // Taking the larger of the server floor and the local clock means a clock set back before
         // the last server time cannot stretch grace. Example: last refresh 1000, GraceSeconds 600,
-        // so grace ends at 1600; now 1500 gives Grace and now 1601 gives GraceExpired.
+        // so grace ends at 1600; now 1500 gives OfflineGrace and now 1601 gives OfflineExpired.
         return Math.Max(lastServer, now) <= graceEnd ? LicenseState.OfflineGrace : LicenseState.OfflineExpired;
     }
     private static LicenseState MapServerState(LicenseState s) => s;

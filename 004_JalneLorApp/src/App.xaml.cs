@@ -40,7 +40,6 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        DispatcherUnhandledException += (_, args) => { Log(args.Exception); };
         AppLanguage.Apply();
         var splash = new SplashWindow(TimeSpan.FromSeconds(1.5));
         bool cancelled = false;

@@ -9,7 +9,7 @@ using System.Windows.Media.Media3D;
 
 namespace HelixToolkit.Wpf;
 
-/// <summary>A 3D view: WPF's <see cref="Viewport3D"/> with a camera the user turns (right drag) and zooms (wheel).</summary>
+/// <summary>A 3D view: WPF's <see cref="Viewport3D"/> with a camera the user turns (right drag).</summary>
 public class HelixViewport3D : Border
 {
     private readonly TextBlock _info = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Collapsed };
@@ -33,7 +33,6 @@ public class HelixViewport3D : Border
             CameraController.Turn(at - _turnFrom);
             _turnFrom = at;
         };
-        MouseWheel += (_, e) => { if (CameraController.IsZoomEnabled) CameraController.AddZoomForce(-e.Delta * 0.001); };
     }
 
     public Viewport3D Viewport { get; }

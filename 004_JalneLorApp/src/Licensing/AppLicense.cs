@@ -179,7 +179,7 @@ public sealed class AppLicense
     {
         if (Client is null) return null;
         var all = Client.CurrentToken;
-        // Token rights count only while Valid or NetworkUnavailable; any other state, or a missing
+        // Token rights count only while Active or OfflineGrace; any other state, or a missing
         // feature, falls back to the free pack.
         return Client.State is LicenseState.Active or LicenseState.OfflineGrace
             && all is not null

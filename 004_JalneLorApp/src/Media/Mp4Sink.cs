@@ -14,8 +14,6 @@ internal sealed unsafe partial class Mp4Sink
 {
     public Mp4Sink(string path, int width, int height, int fps)
     {
-        // H.264 works on whole 2×2 blocks of chroma.
-        if (width % 2 != 0 || height % 2 != 0) throw new ArgumentException("Dimensions paires requises pour H.264.");
         _w = width; _h = height;
         _nv12 = new byte[width * height * 3 / 2];
         _duration = 10_000_000L / Math.Max(1, fps);              // in 100 ns units

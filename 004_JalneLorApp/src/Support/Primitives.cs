@@ -18,7 +18,6 @@ public static class Primitives
     public static Mesh Sphere(Vec3 center, double radius, int slices, int stacks)
     {
         var m = new Mesh();
-        slices = Math.Max(3, slices); stacks = Math.Max(2, stacks);
         int top = m.AddVertex(center + Vec3.UnitZ * radius);
         for (int i = 1; i < stacks; i++)
         {
@@ -48,7 +47,6 @@ public static class Primitives
     public static Mesh Torus(double major, double minor, int segments, int sides, double sx, double sy)
     {
         var m = new Mesh();
-        segments = Math.Max(3, segments); sides = Math.Max(3, sides);
         for (int i = 0; i < segments; i++)
         {
             double u = 2 * Math.PI * i / segments;

@@ -27,7 +27,7 @@ public partial class MainViewModel : ObservableObject
         {
             var h = HiddenSides.FirstOrDefault(h => h.Label == value);
             // An unknown label yields the default element, whose Label is null, so the side falls
-            // back to AtRest.
+            // back to Dessous.
             Project.HiddenSide = h.Label == null ? Core.Casting.HiddenSide.Dessous : h.Side;
             OnPropertyChanged();
             ScheduleCommit();

@@ -16,13 +16,9 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial string GoldInjected { get; set; } = "";
 
-
-
     // true = parede segura → card ciano (`ok`); false = crítico → vermelho (`warn`)
     [ObservableProperty]
     public partial bool MetalOk { get; set; } = true;
-
-
 
     [ObservableProperty]
     public partial bool IsBusy { get; set; }
@@ -71,7 +67,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool HasModel { get; set; }
 
-
     // ---- tabs (step 3 = Vazamento & Vácuo; step 4 = Caixa; step 5 = Embutir) ----
     [ObservableProperty]
     public partial bool IsActiveTab { get; set; }
@@ -86,7 +81,6 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     public partial CutPlane SelectedCut { get; set; }
-
 
     /// <summary>
     /// Replacing the list raises change notification, but editing the inner lists in place does

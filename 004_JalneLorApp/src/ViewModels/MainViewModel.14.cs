@@ -61,6 +61,4 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _busyTime = "";
     [ObservableProperty] private bool   _busyCancelling;
 
-
-
 }

@@ -15,7 +15,6 @@ public partial class MainViewModel : ObservableObject
 /// <summary>Vrai une fois une pièce ouverte (change l'en-tête).</summary>
 [ObservableProperty] private bool _hasBackground;
 
-
 [ObservableProperty] private double _journeyProgress;
 
 [ObservableProperty] private string _stepBanner = "Tirez votre arbre, ou raclez une vieille cavité !";
@@ -23,10 +22,8 @@ public partial class MainViewModel : ObservableObject
 /// <summary>Aide ouverte.</summary>
 [ObservableProperty] private bool _helpOpen;
 
-
 /// <summary>Kicker de section de l'inspecteur (au-dessus du titre).</summary>
 [ObservableProperty] private string _inspectorKicker = "";
-
 
 [ObservableProperty] private string _inspectorChip = "";
 
@@ -41,16 +38,13 @@ public partial class MainViewModel : ObservableObject
 /// <summary>Évent sélectionné dans la liste. <c>null</c> sans évent choisi.</summary>
 [ObservableProperty] private VentPatch? _selectedVent;
 
-
 [ObservableProperty] private bool _sectionOn;
-
 
 [ObservableProperty] private double _sectionOffset;
 
 [ObservableProperty] private bool _sectionFlip;
 
 [ObservableProperty] private bool _finalOn;
-
 
 partial void OnBranchModeChanged(bool value)
 {

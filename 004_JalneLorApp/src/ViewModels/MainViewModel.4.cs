@@ -84,7 +84,6 @@ public partial class MainViewModel : ObservableObject
     private double _attraction = 1.5;
     private int _ringAxis = -1;
 
-
     /// <summary>What to change to fix the problems the simulation sees.</summary>
     public ObservableCollection<SimAdvice> SimAdvices { get; } = [];
     [ObservableProperty] private bool _vacuum = true;

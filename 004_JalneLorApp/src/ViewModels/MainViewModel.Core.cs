@@ -214,7 +214,7 @@ public partial class MainViewModel : ObservableObject
     {
         var d = License.Can(feature);
         if (d.Allowed) return true;
-        // The reason is rewritten as an upsell only when the client state is Ok and a plan is
+        // The reason is rewritten as an upsell only when the client state is Active and a plan is
         // offered. Otherwise the original reason is shown.
         if (License.Client?.State == JalneLor.Licensing.Core.LicenseState.Active && d.UpsellPlan != null)
             d = d with { Reason = Loc.T("{0} fait partie du pack Full.", FeatureTitle(feature)) };

@@ -49,7 +49,6 @@ public partial class MainViewModel : ObservableObject
     public const string ShrinkColor = "#F97316";
     public const string MisrunColor = "#8B5CF6";
 
-
     private ProjectState? _state;
     private DispatcherTimer? _commitTimer;
     private bool _commitPending;
@@ -59,12 +58,10 @@ public partial class MainViewModel : ObservableObject
     private string? _actionLabel;
     private ProjectState? _partState;
 
-
     private DispatcherTimer _calcTimer;
 
     private CalcJob? _justFinished;
     private int _finishedShow;
-
 
     [ObservableProperty] private Step _currentStep;
 
@@ -73,22 +70,17 @@ public partial class MainViewModel : ObservableObject
     private PartUndo? _partUndo;
     private List<double>? _cutVolumes;
 
-
     private (string Key, List<List<Mesh>> Parts, List<double> Volumes)? _appliedCut;
     private double _cutTilt;
     private double _cutPivot;
     private bool _tilting;
 
-
     private double _gemHue;
     private bool _fromSliders;
-
-
 
     private int _hollowSchedule;
     private bool _hollowPending;
     private Task<bool>? _hollowTask;
-
 
     private InsertedPiece? _live;
     private InsertedPiece? _gestureFrom;
@@ -103,14 +95,11 @@ public partial class MainViewModel : ObservableObject
     private bool _fusing;
     private bool _fuseWanted;
 
-
     private ProjectState? _exportedState;
-
 
     private double _sprueTilt;
     private double _sprueAzimuth;
     private bool _aiming;
-
 
     private int _paveVersion;
     private PaveLayout? _paveLayout;
@@ -120,25 +109,18 @@ public partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _busyCts;
     private DispatcherTimer? _busyTimer;
 
-
     private int _backgroundShow;
     private int _probeToken;
     private (Mesh, Mesh)? _warmFor;
-
-
 
     private bool _simStale;
     private bool _metalStale;
     private bool _resultStale;
 
-
-
     private bool _uiQueued;
     private bool _uiRefreshing;
 
-
     private object[]? _carryFrom;
-
 
     private int _ventVersion;
 
@@ -155,7 +137,6 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private System.Collections.Generic.List<JalneLor.Core.Casting.LidCut> _lidCuts = new();
     private (JalneLor.Core.Casting.SurfaceProbe p, int n, double dist) _lidKey = default;
-
 
     private int _modelVersion;
     private int _previewRequest;

@@ -37,7 +37,6 @@ public partial class ShellViewModel : ObservableObject
 
     string _uiLanguage = Loc.Lang;
 
-
     public bool CanClose => Documents.Count > 1;
 
     /// <summary>

@@ -25,10 +25,8 @@ namespace JalneLor.App.ViewModels
         [ObservableProperty]
         private string? lifetimeText;
 
-
         [ObservableProperty]
         private bool showPaymentChoice;
-
 
         [ObservableProperty]
         private bool cloudOpen;
@@ -43,7 +41,6 @@ namespace JalneLor.App.ViewModels
 
         [ObservableProperty]
         private bool cloudLoading;
-
 
         [ObservableProperty]
         private bool cloudMessageIsError;
@@ -87,7 +84,6 @@ namespace JalneLor.App.ViewModels
         private double cloudTransfer;
         [ObservableProperty]
         private string? cloudAccountText;
-
 
         [ObservableProperty]
         private string? projectPath;

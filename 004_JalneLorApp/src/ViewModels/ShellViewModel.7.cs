@@ -9,7 +9,6 @@ using JalneLor.Licensing.Client;
 using JalneLor.Licensing.Core;
 using Microsoft.Win32;
 
-
 namespace JalneLor.App.ViewModels;
 
 /// <summary>
@@ -22,7 +21,6 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _projectsEmpty;
-
 
     [ObservableProperty]
     private DialogModel? _dialog;
@@ -58,7 +56,6 @@ public partial class ShellViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(UpdateBadge))]
     [NotifyPropertyChangedFor(nameof(UpdateStateText))]
     private bool _installAtExit;
-
 
     /// <summary>
     /// Runs only when Active actually changes, so old and new are different tabs; clearing the old

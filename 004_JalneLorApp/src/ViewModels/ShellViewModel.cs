@@ -230,7 +230,7 @@ public partial class ShellViewModel : ObservableObject
             await LoadAccountExtrasAsync();
             var err = License.Client?.LastError;
             // A client error takes precedence and is flagged as an error. Otherwise the state is
-            // described, as NoSession when there is no client.
+            // described, as NotActivated when there is no client.
             Message(err ?? AppLicense.Describe(License.Client?.State ?? LicenseState.NotActivated), err is not null);
         });
     }
@@ -274,14 +274,11 @@ public partial class ShellViewModel : ObservableObject
     private static string? _documentsFolder;
     private static readonly string SessionFolder = Path.Combine(SessionsFolder, "session-" + Environment.ProcessId);
 
-
     private List<(MainViewModel doc, (object, object, bool) token)>? _savedMark;
 
     private string? _recoveredSource;
     private bool _saving;
     private bool _thumbnailBroken;
-
-
 
     private DispatcherTimer? _autosaveTimer;
     private bool _autosaveAgain;     // une modif est survenue pendant une sauvegarde
@@ -297,7 +294,6 @@ public partial class ShellViewModel : ObservableObject
     #endregion
 
     #region Mise à jour
-
 
     private bool _installNow;
     private DispatcherTimer? _updateTimer;
