@@ -69,6 +69,7 @@ public partial class MainWindow : Window
         _shell.RequestClose = Close;
         UpdateOverlay.DataContext = _shell;
         UpdateButton.DataContext = _shell;
+        UpdatePanelButton.DataContext = _shell;
         if (Application.Current != null)
         {
             Application.Current.SessionEnding += (_, _) =>
