@@ -34,6 +34,7 @@ public sealed class CastingProject : Observable
             // Inserts is raised only when there were pieces to clear.
             if (hadInserts) Raise(nameof(Inserts));
             Raise(nameof(Source));
+            Raise(nameof(HollowData));
         }
     }
 
@@ -95,6 +96,7 @@ public sealed class CastingProject : Observable
             _hollow = null;
             _bodies = null;
             Raise(nameof(Source));
+            Raise(nameof(HollowData));
         }
     }
 
