@@ -110,7 +110,7 @@ public static class PaveNetwork
         {
             double ext = m.Max(p => Math.Sqrt(p.X * p.X + p.Y * p.Y) + p.Item.Radius);
             // The disc test below drops lattice points beyond ext.
-            int n = (int)Math.Ceiling(ext / pitch) + 2;
+            int n = (int)Math.Ceiling(ext / pitch * 2.0 / Math.Sqrt(3)) + 2;
             for (int j = -n; j <= n; j++)
                 for (int i = -n; i <= n; i++)
                 {
