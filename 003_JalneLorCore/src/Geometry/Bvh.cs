@@ -309,7 +309,7 @@ public sealed class Bvh
     {
         // This runs at r = maxRadius/16, /8, /4, /2 and 1×; with maxRadius 8 that is 0.5, 1, 2, 4,
         // 8. The 1.0001 factor keeps the last pass from being lost to rounding.
-        for (double r = maxRadius / 16.0; r <= maxRadius * 1.0001; r *= 2.0)
+        for (double r = maxRadius / 16.0; r <= maxRadius * 1.0001; r = r > 0 ? r * 2.0 : double.PositiveInfinity)
         {
             var cand = Query(new Bounds(p, p).Inflate(r));
             if (cand.Count == 0) continue;
