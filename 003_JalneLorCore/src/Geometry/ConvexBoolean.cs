@@ -35,7 +35,7 @@ public static class ConvexBoolean
         var chunks = new ConcurrentBag<System.Collections.Generic.List<(Vec3, Vec3, Vec3)>>();
         // Each range writes only its own slots, so this array needs no locking.
         bool[] untouched = new bool[s.TriangleCount];
-        Parallel.ForEach(Partitioner.Create(0, s.TriangleCount, 4096), range =>
+        if (s.TriangleCount > 0) Parallel.ForEach(Partitioner.Create(0, s.TriangleCount, 4096), range =>
         {
             var local = new System.Collections.Generic.List<(Vec3, Vec3, Vec3)>();
             for (int tIdx = range.Item1; tIdx < range.Item2; tIdx++)
@@ -173,7 +173,7 @@ public static class ConvexBoolean
         var candidates = bvh.Query(tool.Bounds.Inflate(1e-6)).ToList();
         var whole = new bool[s.TriangleCount];
         var chunks = new ConcurrentBag<System.Collections.Generic.List<(Vec3, Vec3, Vec3)>>();
-        Parallel.ForEach(Partitioner.Create(0, candidates.Count, 4096), range =>
+        if (candidates.Count > 0) Parallel.ForEach(Partitioner.Create(0, candidates.Count, 4096), range =>
         {
             var local = new System.Collections.Generic.List<(Vec3, Vec3, Vec3)>();
             for (int j = range.Item1; j < range.Item2; j++)
