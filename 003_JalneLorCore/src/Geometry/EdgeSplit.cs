@@ -11,7 +11,7 @@ namespace JalneLor.Core.Geometry;
 /// endpoint indices, so an edge shared by two triangles is split exactly once and the
 /// result stays watertight. An optional view axis restricts the length test to the plane
 /// perpendicular to it, a triangle limit bounds the refinement, and results are cached
-/// per mesh, size level and quantized axis.
+/// per mesh, size level, quantized axis and triangle limit.
 /// </summary>
 public static partial class EdgeSplit
 {
@@ -20,7 +20,7 @@ public static partial class EdgeSplit
     /// </summary>
     private sealed class Levels
     {
-        public readonly Dictionary<(int level, int dx, int dy, int dz), Lazy<Mesh>> ByKey =
+        public readonly Dictionary<(int level, int dx, int dy, int dz, int max), Lazy<Mesh>> ByKey =
             new();
     }
 
@@ -45,8 +45,8 @@ public static partial class EdgeSplit
         // itself runs against the quantized direction.
         var key = flat is { } f
             ? (level, (int)Math.Round(f.X * 1000), (int)Math.Round(f.Y * 1000),
-                (int)Math.Round(f.Z * 1000))
-            : (level, 0, 0, 0);
+                (int)Math.Round(f.Z * 1000), maxTriangles)
+            : (level, 0, 0, 0, maxTriangles);
         // Entries are keyed by the mesh instance and are released along with it.
         var levels = _cache.GetValue(m, _ => new Levels());
         Lazy<Mesh> lazy;
