@@ -1437,7 +1437,7 @@ namespace JalneLor.App.Scene
             }
             catch (Exception e) { App.Log(e); return; }
             // A newer pass superseded this one.
-            if (token != _simToken) return;
+            if (token != _simToken || !ShowingSim) return;
             var m = new Model3DGroup();
             if (plaster != null)
                 m.Children.Add(new GeometryModel3D(plaster, Display.Metal(
