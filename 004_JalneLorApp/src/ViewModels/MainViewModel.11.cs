@@ -180,7 +180,7 @@ public partial class MainViewModel : ObservableObject
         var auto = Loc.Variants("Nid d'abeille").ToList();
         // Auto-named vents are removed before the cap is measured, so their slots count as free
         // room.
-        foreach (var r in Project.Vents.Where(v => auto.Contains(v.Name)).ToList()) Project.Vents.Remove(r);
+        foreach (var r in Project.Vents.Where(v => IsAutoVentName(v.Name, auto)).ToList()) Project.Vents.Remove(r);
         int proposed = found.Count;
         // Recalage par retrait : la limite du pack ne dépend que du nombre de
         // nids restants, pas de combien le calcul a pu en avoir trouvé — le
@@ -191,7 +191,7 @@ public partial class MainViewModel : ObservableObject
         int i = 1;
         // Auto-named vents, kept and new alike, are renumbered from 1 in list order.
         foreach (var v in Project.Vents)
-            if (auto.Contains(v.Name)) v.Name = Loc.T("Nid d'abeille {0}", i++);
+            if (IsAutoVentName(v.Name, auto)) v.Name = Loc.T("Nid d'abeille {0}", i++);
         // No vents added while some were proposed can only mean the cap left no room.
         ShowToast(found.Count == 0
             ? (proposed > 0
@@ -201,6 +201,13 @@ public partial class MainViewModel : ObservableObject
         // This is null when nothing was added, which clears the selection.
         SelectedVent = found.FirstOrDefault();
     }
+
+    /// <summary>Nom automatique : une variante seule, ou suivie d'un espace et d'un numéro.</summary>
+    private static bool IsAutoVentName(string? name, List<string> auto) =>
+        name != null && auto.Any(a => name == a
+            || (name.StartsWith(a + " ", StringComparison.Ordinal)
+                && int.TryParse(name.Substring(a.Length + 1), out _)));
+
     /// <summary>Rafraîchit les explications qui dépendent d'un nid ou de la
     /// cavité. Pas d'Evaluate ici : le couvercle existe déjà dans la géométrie,
     /// refaire tout le calcul à chaque réglage ferait des pauses pour rien.</summary>
