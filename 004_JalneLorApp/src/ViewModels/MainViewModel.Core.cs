@@ -357,7 +357,7 @@ public partial class MainViewModel : ObservableObject
         {
             // Stops early once StopAnimation clears the flag. Each frame lasts 140 ms, and frame
             // 20 shows a level of 0.5.
-            for (int i = 0; i <= HistoryDepth && IsAnimating; i++)
+            for (int i = 0; i <= 40 && IsAnimating; i++)
             {
                 PlasterLevel = i / 40.0;
                 await Task.Delay(140);
