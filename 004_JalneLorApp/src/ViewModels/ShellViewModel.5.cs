@@ -37,7 +37,7 @@ public partial class ShellViewModel : ObservableObject
         {
             _autosaveTimer?.Stop();
             // The timer is stopped first, so no new pass starts while this final write runs.
-            _autosaveTask.Wait(TimeSpan.FromSeconds(10));     // une passe déjà partie va seulement finir
+            try { _autosaveTask.Wait(TimeSpan.FromSeconds(10)); } catch (Exception) { }     // une passe déjà partie va seulement finir
             if (!NeedsRecovery()) { EndSession(); return; }
 
             var project = ProjectFile.Prepare(Capture(_recoveryThumb, true), true);
