@@ -92,10 +92,10 @@ public sealed class VentPatch : PlacedFeature
         var list = new List<(double, double)>();
         double pitch = CellSize + BarWidth;            // distance entre voisins
         double cell = CellSize / Math.Sqrt(3);        // côté d'hexagone
-        // The two extra rows and columns are a margin, because the lattice is sheared by half a
-        // pitch per row. The disc test trims the surplus. With the defaults, ceil(2.6 / 1.65) + 2
-        // = 4, so 9 × 9 candidates are scanned.
-        int n = (int)Math.Ceiling(Radius / pitch) + 2;
+        // A centre within the disc has indices up to 2/√3 of Radius / pitch, the lattice being sheared
+        // by half a pitch per row; the two extra rows and columns are a margin. The disc test trims the
+        // surplus. With the defaults, ceil(2.6 / 1.65 · 2/√3) + 2 = 4, so 9 × 9 candidates are scanned.
+        int n = (int)Math.Ceiling(Radius / pitch * 2.0 / Math.Sqrt(3)) + 2;
         for (int j = -n; j <= n; j++)
             for (int i = -n; i <= n; i++)
             {
