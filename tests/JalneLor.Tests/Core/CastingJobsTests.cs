@@ -56,6 +56,8 @@ public class CastingJobsTests
         var lids = LidCutter.Layout(p, Builder.Probe(p));
         var lid = Assert.Single(lids);
         Assert.Same(vent, lid.Owner);
+        // A body clear of the lid's tool has nothing inside it.
+        Assert.Equal(0, ConvexBoolean.Intersect(Shapes.Box(new Vec3(20, 20, 0), new Vec3(30, 30, 10)), lid.Tool(5)).TriangleCount);
         var split = Builder.SeparateLid(p, vent);
         Assert.NotNull(split);
         var (body, cover, cut) = split.Value;
@@ -100,6 +102,10 @@ public class CastingJobsTests
         var layout = PaveNetwork.Layout(p, probe);
         Assert.True(layout.Stones.Count >= 3);
         Assert.All(layout.Stones, st => Assert.Equal(10, st.Frame.Origin.Z, 6));
+        // A zone many pitches wide is seated out to its rim.
+        var wide = new PaveZone { Position = new Vec3(18, 18, 2), Normal = Vec3.UnitZ, Radius = 17, StoneDiameter = 0.5, Gap = 0.05, Name = "Pavé" };
+        var top = PaveNetwork.Layout(new[] { wide }, new SurfaceProbe(Shapes.Box(Vec3.Zero, new Vec3(36, 36, 2))));
+        Assert.Contains(top.Stones, st => Math.Abs(st.Frame.Origin.X - 18) > 16);
         var (stones, grains, frames) = layout.Tools(zone);
         Assert.Equal(layout.Stones.Count, stones.Count);
         Assert.Equal(frames.Count, stones.Count);

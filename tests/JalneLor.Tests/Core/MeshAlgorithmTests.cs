@@ -72,6 +72,9 @@ public class MeshAlgorithmTests
         var patch = new VentPatch { Position = new Vec3(0, 0, 0), Normal = Vec3.UnitZ };
         var cells = VentNetwork.Layout(patch, probe, 0.8).ToList();
         Assert.Equal(patch.CellCenters().Count, cells.Count);
+        // A patch many pitches wide has cells out to its rim.
+        var wide = new VentPatch { Radius = 30, CellSize = 0.2, BarWidth = 0.15 };
+        Assert.Contains(wide.CellCenters(), c => c.Y > 29.5);
         Assert.All(cells, c =>
         {
             Assert.Equal(0, c.Frame.Origin.Z, 6);

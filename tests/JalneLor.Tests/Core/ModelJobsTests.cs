@@ -109,6 +109,12 @@ public class ModelJobsTests
         Assert.True(p.HollowOutdated);
         Assert.NotSame(hr, Builder.EnsureHollow(p, null));
         Assert.False(p.HollowOutdated);
+        // A new model drops the hollow, and says so to whoever shows it.
+        var raised = new List<string?>();
+        p.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        p.Source = Shapes.Cube();
+        Assert.Null(p.HollowData);
+        Assert.Contains(nameof(CastingProject.HollowData), raised);
 
         // Too thin for the wall: no cavity, and the build says so.
         var thin = new CastingProject { Source = Shapes.Box(Vec3.Zero, new Vec3(10, 10, 1.5)) };
