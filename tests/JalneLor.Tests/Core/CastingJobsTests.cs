@@ -4,7 +4,7 @@ using Xunit;
 
 namespace JalneLor.Tests.Core;
 
-/// <summary>The casting jobs (J6–J11, J15–J18, J20, J22's core half) through the core's entry points, as the app calls them.</summary>
+/// <summary>The casting jobs (vents, lids, stones, pavé, sprues, simulations, the final piece) through the core's entry points, as the app calls them.</summary>
 public class CastingJobsTests
 {
     /// <summary>A 10 mm cube hollowed with a 1 mm wall on a coarse grid.</summary>
@@ -19,7 +19,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J6_vent_cells_on_the_hollowed_cube_reach_the_cavity_and_touching_patches_group()
+    public void vent_cells_on_the_hollowed_cube_reach_the_cavity_and_touching_patches_group()
     {
         var p = Hollowed();
         var master = new VentPatch { Position = new Vec3(5, 5, 10), Normal = Vec3.UnitZ, Name = "Nid 1" };
@@ -37,7 +37,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J7_vent_proposal_puts_patches_over_the_cavity()
+    public void vent_proposal_puts_patches_over_the_cavity()
     {
         var p = Hollowed();
         var proposed = VentPlanner.Propose(p);
@@ -48,7 +48,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J8_lid_layout_and_the_lid_separated_from_the_body()
+    public void lid_layout_and_the_lid_separated_from_the_body()
     {
         var p = Hollowed();
         var vent = new VentPatch { Position = new Vec3(5, 5, 10), Normal = Vec3.UnitZ, Lid = true, Name = "Nid" };
@@ -69,7 +69,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J9_stone_style_presets_and_the_stone_tools()
+    public void stone_style_presets_and_the_stone_tools()
     {
         var s = new StoneSeat { Position = new Vec3(5, 5, 10), Normal = Vec3.UnitZ, Diameter = 1.5 };
         s.ApplyStylePreset(SettingStyle.Grains);
@@ -93,7 +93,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J10_J11_pave_zone_lays_stones_on_the_top_face_and_the_carving_preview_cuts_them()
+    public void pave_zone_lays_stones_on_the_top_face_and_the_carving_preview_cuts_them()
     {
         var p = new CastingProject { Source = Shapes.Cube() };
         var zone = new PaveZone { Position = new Vec3(5, 5, 10), Normal = Vec3.UnitZ, Radius = 2.5, StoneDiameter = 1, Name = "Pavé" };
@@ -120,7 +120,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J15_J16_sprue_planner_and_a_branch_with_waypoints()
+    public void sprue_planner_and_a_branch_with_waypoints()
     {
         var p = new CastingProject { Source = Shapes.Dumbbell() };
         var sprues = SpruePlanner.Propose(p);
@@ -141,7 +141,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J17_plaster_simulation_with_and_without_vacuum_and_vents_over_its_pockets()
+    public void plaster_simulation_with_and_without_vacuum_and_vents_over_its_pockets()
     {
         // No vent: the cavity is closed to the plaster, and a vent is proposed over it.
         var p = Hollowed();
@@ -165,7 +165,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J18_metal_pour_fed_from_one_end_reports_the_far_side_past_the_neck()
+    public void metal_pour_fed_from_one_end_reports_the_far_side_past_the_neck()
     {
         var p = new CastingProject { Source = Shapes.Dumbbell() };
         p.Sprues.Add(new Sprue { Position = new Vec3(3, 3, 6), Normal = Vec3.UnitZ, Diameter = 2 });
@@ -178,7 +178,7 @@ public class CastingJobsTests
     }
 
     [Fact]
-    public void J20_J22_final_piece_is_one_closed_mesh_saved_as_stl_with_the_same_volume()
+    public void final_piece_is_one_closed_mesh_saved_as_stl_with_the_same_volume()
     {
         var p = new CastingProject { Source = Shapes.Cube() };
         p.Hollow.Enabled = true; p.Hollow.WallThickness = 1; p.Hollow.VoxelSize = 0.25;

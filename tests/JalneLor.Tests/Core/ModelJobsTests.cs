@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JalneLor.Tests.Core;
 
-/// <summary>The model jobs (J1, J3–J5, J12–J14, J19, J21, J23–J25) through the core's entry points, as the app calls them.</summary>
+/// <summary>The model jobs (opening, transforming, inserting, hollowing, cutting, drilling, section, render, project files) through the core's entry points, as the app calls them.</summary>
 public class ModelJobsTests
 {
     static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
@@ -25,7 +25,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J1_open_binary_and_ascii_stl_weld_orient_and_measure()
+    public void open_binary_and_ascii_stl_weld_orient_and_measure()
     {
         var cube = Shapes.Cube();
         cube.FlipAll();                                       // written inside out
@@ -52,7 +52,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J3_transform_all_moves_the_model_and_its_features_and_scale_keeps_the_base()
+    public void transform_all_moves_the_model_and_its_features_and_scale_keeps_the_base()
     {
         var p = new CastingProject { Source = Shapes.Cube() };
         var hole = new DrillHole { Position = new Vec3(5, 5, 10), Normal = Vec3.UnitZ };
@@ -71,7 +71,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J4_an_attached_piece_fuses_with_the_model_into_one_clean_body()
+    public void an_attached_piece_fuses_with_the_model_into_one_clean_body()
     {
         var receiver = Shapes.Cube();
         var piece = Magnet.FromMesh(Shapes.Box(new Vec3(0, 0, 0), new Vec3(2, 2, 2)), "aimant", "");
@@ -89,7 +89,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J5_hollow_keeps_the_wall_and_clears_the_outdated_flag()
+    public void hollow_keeps_the_wall_and_clears_the_outdated_flag()
     {
         var p = new CastingProject { Source = Shapes.Cube() };
         p.Hollow.Enabled = true;
@@ -125,7 +125,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J12_J13_cut_planes_found_on_a_dumbbell_split_it_into_parts_and_a_part_is_removed()
+    public void cut_planes_found_on_a_dumbbell_split_it_into_parts_and_a_part_is_removed()
     {
         var p = new CastingProject { Source = Shapes.Dumbbell() };
         var cuts = PartDetector.Detect(p);
@@ -155,7 +155,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J14_a_through_hole_is_as_deep_as_the_model_and_carves_it()
+    public void a_through_hole_is_as_deep_as_the_model_and_carves_it()
     {
         var cube = Shapes.Cube();
         var probe = new SurfaceProbe(cube);
@@ -170,7 +170,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J19_section_view_keeps_the_negative_side_and_caps_it()
+    public void section_view_keeps_the_negative_side_and_caps_it()
     {
         var (side, cut) = SectionView.Clip(Shapes.Cube(), Plane.FromPointNormal(new Vec3(0, 0, 4), Vec3.UnitZ));
         Assert.True(side.GetBounds().Max.Z <= 4 + 1e-9);
@@ -186,7 +186,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J21_studio_render_draws_the_cube_and_encodes_a_png()
+    public void studio_render_draws_the_cube_and_encodes_a_png()
     {
         var cube = Shapes.Cube();
         var r = new SoftRender(64, 48, Studio.Backdrop(0.5, 0.5, 64 / 48.0)) { Ambient = new Vec3(0.2, 0.2, 0.2) };
@@ -242,7 +242,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J23_J24_save_load_and_peek_a_two_tab_project()
+    public void save_load_and_peek_a_two_tab_project()
     {
         var path = Temp("atelier" + ProjectFile.Extension);
         ProjectFile.Save(ProjectFile.Prepare(TwoTabs()), path);
@@ -254,7 +254,7 @@ public class ModelJobsTests
     }
 
     [Fact]
-    public void J25_session_folder_written_then_packed_and_a_project_without_manifest_refused()
+    public void session_folder_written_then_packed_and_a_project_without_manifest_refused()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var store = new FolderStore(folder);
