@@ -592,7 +592,7 @@ public partial class MainWindow : Window
         _downOnEmpty = false;
     }
 
-    /// <summary>Moves a handle: -3 aims the tip of a sprue; for a branch, -2 is its end on the model, -1 its start
+    /// <summary>Moves a handle: HandleTip aims the tip of a sprue; for a branch, HandleEnd is its end on the model, HandleStart its start
     /// (along its parent branch or its sprue) and 0.. its waypoints.</summary>
     private void DragHandle(Core.Casting.PlacedFeature f, int handle, Point pt)
     {
@@ -600,22 +600,22 @@ public partial class MainWindow : Window
         {
             case Core.Casting.Sprue sprue:
                 // A handle that does not match the feature kind is ignored.
-                if (handle == -3 && _scene.PointFacingCamera(pt, sprue.Tip) is Core.Geometry.Vec3 tip)
+                if (handle == MainViewModel.HandleTip && _scene.PointFacingCamera(pt, sprue.Tip) is Core.Geometry.Vec3 tip)
                     _vm.AimSprueAt(sprue, tip);
                 break;
             case Core.Casting.Branch branch:
-                if (handle == -2)
+                if (handle == MainViewModel.HandleEnd)
                 {
                     if (_scene.HitModel(pt, false) is { } hit)
                         _vm.MoveBranchEnd(branch, hit.Item1, hit.Item2);
                 }
-                else if (handle == -1 && branch.Parent != null)
+                else if (handle == MainViewModel.HandleStart && branch.Parent != null)
                 {
                     // On a child branch, the start is placed along the curve of its parent branch.
                     if (_scene.AlongCurve(pt, Core.Casting.BranchGeometry.Curve(branch.Parent, 0)) is double along)
                         _vm.MoveBranchStart(branch, along);
                 }
-                else if (handle == -1 && branch.Sprue != null)
+                else if (handle == MainViewModel.HandleStart && branch.Sprue != null)
                 {
                     // On a branch from a sprue, the start is a height along the sprue's axis.
                     if (_scene.AlongAxis(pt, branch.Sprue.Position, branch.Sprue.Normal) is double height)

@@ -1177,7 +1177,7 @@ namespace JalneLor.App.Scene
             g.Children.Add(new GeometryModel3D(Display.Smooth(wax, 50),
                 Display.Metal(selected ? WaxSelected : Wax, Color.FromRgb(224, 255, 240),
                               JalneLor.App.Scene.SceneController.SpinDegreesPerSecond, 0.95,
-                              selected ? Color.FromRgb(20, 64, 48) : (Color?)null)));
+                              selected ? Color.FromRgb(20, 64, 48) : null)));
         }
 
         void BuildBranch(Branch b, Model3DGroup g, bool selected)
@@ -1188,7 +1188,7 @@ namespace JalneLor.App.Scene
             g.Children.Add(new GeometryModel3D(Display.Smooth(wax, 50),
                 Display.Metal(selected ? WaxSelected : Wax, Color.FromRgb(224, 255, 240),
                               JalneLor.App.Scene.SceneController.SpinDegreesPerSecond, 0.95,
-                              selected ? Color.FromRgb(20, 64, 48) : (Color?)null)));
+                              selected ? Color.FromRgb(20, 64, 48) : null)));
         }
 
         // -------- channel edit handles -------------------------------------
@@ -1238,7 +1238,7 @@ namespace JalneLor.App.Scene
                 handleR = HandleSize(sp.Diameter / 2 * 0.75);
                 // Handle indices: -3 the sprue tip, -1 a branch's start ring, 0 upward its
                 // waypoints, -2 its free tip.
-                AddHandle(sp, -3, Primitives.Sphere(sp.Tip, handleR, 24, 14), HandleTip);
+                AddHandle(sp, MainViewModel.HandleTip, Primitives.Sphere(sp.Tip, handleR, 24, 14), HandleTip);
                 return;
             }
             if (f is not Branch br) return;
@@ -1273,11 +1273,11 @@ namespace JalneLor.App.Scene
                 var ring = Primitives.Torus(rr + handleR * 0.35, handleR * 0.45, 40, 12, 1, 1);
                 var fr = new Frame(br.Start, axis);
                 ring.Transform(p => { var w = fr.ToWorld(p.X, p.Y, p.Z); return w; });
-                AddHandle(br, -1, ring, HandleStart);
+                AddHandle(br, MainViewModel.HandleStart, ring, HandleStart);
             }
             for (int i = 0; i < br.Waypoints.Count; i++)
                 AddHandle(br, i, Primitives.Sphere(br.Waypoints[i], handleR, 24, 14), HandlePoint);
-            AddHandle(br, -2, Primitives.Sphere(br.Position, handleR * 1.1, 24, 14), HandleEnd);   // free tip
+            AddHandle(br, MainViewModel.HandleEnd, Primitives.Sphere(br.Position, handleR * 1.1, 24, 14), HandleEnd);   // free tip
         }
 
         /// <summary>Handle under the screen point, with its feature and index.</summary>

@@ -230,7 +230,7 @@ public static class ThumbnailShot
                 }
                 // Stops are averaged equally, regardless of offset. Stops of red and blue give
                 // (0.5, 0, 0.5).
-                return (sum / (double)g.GradientStops.Count, g.Opacity * alpha / g.GradientStops.Count);
+                return (sum / g.GradientStops.Count, g.Opacity * alpha / g.GradientStops.Count);
 
             // A missing brush contributes no colour and no coverage.
             case null:

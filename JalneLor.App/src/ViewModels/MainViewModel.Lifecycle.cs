@@ -15,7 +15,7 @@ public partial class MainViewModel : ObservableObject
 {
     public Branch NewBranch { get; } = new() { Name = Loc.T("Prochaines branches"), Diameter = 1.5, Flare = 1.3 };
 
-    [ObservableProperty] private int _selectedHandle = -10;
+    [ObservableProperty] private int _selectedHandle = HandleNone;
     /// <summary>Tree direction shown in the pickers.</summary>
     public IReadOnlyList<string> TreeDirections { get; } =
     [

@@ -424,7 +424,7 @@ public partial class MainViewModel : ObservableObject
         Project.Sprues.Clear();
         foreach (var s in sprues) Project.Sprues.Add(s);
         SelectedSprue = sprues.FirstOrDefault();
-        ShowToast(sprues.Count == 0 ? Loc.T("Aucun point d'attache dégagé trouvé : placez la tige à la main.") : Loc.T("{0} tige{1} proposée{2}.", sprues.Count, Loc.Pl((long)sprues.Count), Loc.Pl((long)sprues.Count)));
+        ShowToast(sprues.Count == 0 ? Loc.T("Aucun point d'attache dégagé trouvé : placez la tige à la main.") : Loc.T("{0} tige{1} proposée{2}.", sprues.Count, Loc.Pl(sprues.Count), Loc.Pl(sprues.Count)));
     }
 
     [RelayCommand]

@@ -212,7 +212,7 @@ public partial class MainViewModel
         _uiQueued = true;
 
         // Background priority lets input and rendering run before the refresh.
-        dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (System.Action)(() =>
+        dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
         {
             // The queued flag is cleared first so that a change after this point can queue the
             // next refresh.
@@ -228,7 +228,7 @@ public partial class MainViewModel
                 RefreshStepStates();
             }
             finally { _uiRefreshing = false; }
-        }));
+        });
     }
 
     // === Every property change of this view model queues one refresh =====================

@@ -97,7 +97,7 @@ public partial class ShellViewModel : ObservableObject
 
         // Only the first existing .tomc argument is opened, and the project list is then not
         // shown, even when projects were just recovered.
-        var arg = args.FirstOrDefault(a => a.EndsWith(".tomc", StringComparison.OrdinalIgnoreCase) && File.Exists(a));
+        var arg = args.FirstOrDefault(a => a.EndsWith(ProjectFile.Extension, StringComparison.OrdinalIgnoreCase) && File.Exists(a));
         if (arg != null) { await OpenProjectAsync(arg, false); return; }
 
         var any = _newlyRecovered.Count > 0;
@@ -139,7 +139,7 @@ public partial class ShellViewModel : ObservableObject
                 {
                     var store = new FolderStore(dir);
                     // A folder without projet.json holds nothing to archive and is simply deleted.
-                    if (store.Has("projet.json"))
+                    if (store.Has(ProjectFile.ManifestName))
                     {
                         var name = Loc.T("projet");
                         var date = Directory.GetLastWriteTime(dir);
@@ -170,7 +170,7 @@ public partial class ShellViewModel : ObservableObject
     /// </summary>
     private static (string name, DateTimeOffset saved) ReadSessionSummary(FolderStore store)
     {
-        using var stream = store.Read("projet.json");
+        using var stream = store.Read(ProjectFile.ManifestName);
         var json = System.Text.Json.Nodes.JsonNode.Parse(stream)!;
         var name = (string?)json["name"] ?? "";
         // The name becomes part of a file path, so each invalid character turns into '_': "A/B"

@@ -532,7 +532,7 @@ public partial class ShellViewModel : ObservableObject
         var dlg = new OpenFileDialog
         {
             Title = Loc.T("Ouvrir un projet RaptorFab3d"),
-            Filter = Loc.T("Projets RaptorFab3d (*{0})|*{1}|Tous les fichiers|*.*", ".tomc", ".tomc"),
+            Filter = Loc.T("Projets RaptorFab3d (*{0})|*{1}|Tous les fichiers|*.*", ProjectFile.Extension, ProjectFile.Extension),
             InitialDirectory = Directory.Exists(ProjectsFolder) ? ProjectsFolder : ""
         };
         if (dlg.ShowDialog() != true) { return; }

@@ -181,7 +181,7 @@ public sealed class CarvedPiece
         {
             var st = s;
             // Tools are built lazily, only when a carve actually subtracts this item.
-            Add(Key(st), () => { var t = ToolFactory.Stone(st, probe); return t.Hole != null ? [t.Seat, t.Hole] : (IReadOnlyList<ConvexSolid>)[t.Seat]; });
+            Add(Key(st), () => { var t = ToolFactory.Stone(st, probe); return t.Hole != null ? [t.Seat, t.Hole] : [t.Seat]; });
         }
         if (paves != null)
             foreach (var st in paves.Stones)
@@ -189,7 +189,7 @@ public sealed class CarvedPiece
                 var ps = st;
                 // Every argument here apart from the frame, diameter and seat depth is a constant,
                 // which is why the pavé key holds only those three.
-                Add(Key(ps), () => { var t = ToolFactory.Stone(ps.Frame, ps.Master.StoneDiameter, ps.Master.SeatDepth, 0.02, 0.5, false, Array.Empty<(double, double)>(), 0, 0, null); return t.Hole != null ? [t.Seat, t.Hole] : (IReadOnlyList<ConvexSolid>)[t.Seat]; });
+                Add(Key(ps), () => { var t = ToolFactory.Stone(ps.Frame, ps.Master.StoneDiameter, ps.Master.SeatDepth, 0.02, 0.5, false, Array.Empty<(double, double)>(), 0, 0, null); return t.Hole != null ? [t.Seat, t.Hole] : [t.Seat]; });
             }
         foreach (var d in holes)
         {

@@ -163,7 +163,7 @@ public static class PlasterSimulator
         double kmin, double kmax)
     {
         // The grid size must fit in an int for these arrays and index arithmetic.
-        int n = (int)g.Count, nx = g.NX, ny = g.NY, nz = g.NZ;
+        int n = g.Count, nx = g.NX, ny = g.NY, nz = g.NZ;
         int nxy = nx * ny;
         var level = new float[n];
         Array.Fill(level, float.PositiveInfinity);

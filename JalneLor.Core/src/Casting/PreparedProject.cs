@@ -31,8 +31,8 @@ public sealed class PreparedProject
     /// <summary>Noms logiques des entrées du sac ciblé (les blobs, <c>projet.json</c> et,
     /// éventuellement, <c>apercu.png</c>).</summary>
     public IEnumerable<string> Names =>
-        Blobs.Select(b => b.Name).Append("projet.json").Concat(
-            Thumbnail is null ? Array.Empty<string>() : new[] { "apercu.png" });
+        Blobs.Select(b => b.Name).Append(ProjectFile.ManifestName).Concat(
+            Thumbnail is null ? Array.Empty<string>() : new[] { ProjectFile.ThumbnailName });
 
     /// <summary>Manifeste du projet.</summary>
     internal JsonObject Manifest { get; init; } = new JsonObject();
